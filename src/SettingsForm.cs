@@ -771,7 +771,7 @@ namespace MpcObsFilmStudio
             Settings.ObserverLatitudeDeg = (double)latitudeBox.Value;
             Settings.ObserverLongitudeDeg = (double)longitudeBox.Value;
             Settings.ObserverElevationMeters = (double)elevationBox.Value;
-            Settings.AccuracyMode = accuracyModeBox.SelectedIndex == 0 ? AstronomyAccuracyMode.Fast : AstronomyAccuracyMode.Precise;
+            Settings.AccuracyMode = accuracyModeBox.SelectedIndex == 0 ? AstronomyAccuracyMode.Fast : AstronomyAccuracyMode.PreciseApproximation;
             Settings.MovieFps = (int)movieFpsBox.Value;
             // A null selection falls back to "1920x1080". The invariant culture keeps the item
             // text unchanged.
