@@ -19,7 +19,7 @@ namespace MpcObsFilmStudio
         private const string WamoHost = "data.minorplanetcenter.net";
         private const string WamoPath = "/api/wamo";
         private static readonly string WamoActiveCache = WamoDeltaCache.SharedCachePath;
-        private const string WamoCliExe = @"E:\codex\wamo\dist\wamo_cli.exe";
+        private static string WamoCliExe => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("WAMO_CLI_EXE")) ? @"E:\codex\wamo\dist\wamo_cli.exe" : Environment.GetEnvironmentVariable("WAMO_CLI_EXE");
 
         public static List<WamoDeltaRecord> Run(List<string> obs80Lines, string sourceFileName, WamoProgressDialog progress)
         {
