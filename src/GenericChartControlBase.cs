@@ -148,7 +148,7 @@ namespace MpcObsFilmStudio {
         /// Rounds a count up to a multiple of a nice step of about a fifth of it. For example, 37
         /// uses a step of 10 and gives 40. Zero or negative input gives 1.
         /// </summary>
-        protected static int NiceMax(int value) { if (value <= 0) return 1; double step = NiceStep(value / 5.0); return (int)(Math.Ceiling(value / step) * step); }
+        protected internal static int NiceMax(int value) { if (value <= 0) return 1; double step = NiceStep(value / 5.0); return (int)(Math.Ceiling(value / step) * step); }
         protected static double TransformLog(double value) { return Math.Log10(Math.Max(0.000000001, value)); }
         protected static Color ClassColor(ObservationRecord rec, bool useClassColors) { return useClassColors ? ObjectClassInfo.Color(rec.ObjectClass) : Color.FromArgb(30, 95, 170); }
         protected IEnumerable<ObservationRecord> VisibleGenericRecords() { ObservationObjectClassMask mask = GenericClassMask; return (Records ?? new List<ObservationRecord>()).Where(x => (mask & ObjectClassInfo.Mask(x.ObjectClass)) != 0); }

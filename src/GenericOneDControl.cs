@@ -106,7 +106,7 @@ namespace MpcObsFilmStudio
         /// maxWidth. One size is used for all labels so they look uniform. At 5 points the result
         /// is used even if a label is still too wide.
         /// </summary>
-        private static Font FitCommonWrappedLabelFont(Graphics g,IEnumerable<HistogramSlice> slices,Font baseFont,float maxWidth) {
+        internal static Font FitCommonWrappedLabelFont(Graphics g,IEnumerable<HistogramSlice> slices,Font baseFont,float maxWidth) {
             float size=Math.Max(5f,baseFont.Size);
             for(;size>5f;size-=0.5f) {
                 using(Font f=new Font(baseFont.FontFamily,size,baseFont.Style)) {
@@ -126,7 +126,7 @@ namespace MpcObsFilmStudio
         /// A label is split only at its first hyphen, and only when it is too wide as a whole. If
         /// the part after the hyphen is empty, the label is not split.
         /// </summary>
-        private static string[] SplitHistogramLabel(string text,float maxWidth,Graphics g,Font font) {
+        internal static string[] SplitHistogramLabel(string text,float maxWidth,Graphics g,Font font) {
             text=text??"";
             if(!text.Contains("-")||g.MeasureString(text,font).Width<=maxWidth) return new[]{text};
             int idx=text.IndexOf("-",StringComparison.Ordinal);
