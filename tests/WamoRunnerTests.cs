@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace MpcObsFilmStudio.Tests
@@ -13,29 +12,14 @@ namespace MpcObsFilmStudio.Tests
         private const string LineA = "     K24A00A  C2024 03 05.25000 10 02 00.00 +12 34 56.7          18.5 V      G96";
         private const string LineB = "     K24A00B  C2024 03 06.50000 10 02 00.00 +12 34 56.7          18.5 V      F51";
         private const string LineC = "     K24A00C  C2024 03 07.00000 10 02 00.00 +12 34 56.7          18.5 V      703";
-        private static readonly string DataHome = Path.Combine(Path.GetTempPath(), "mofs_wamo_" + Guid.NewGuid().ToString("N"));
-        private static readonly string CacheDb;
+        private static readonly string CacheDb = WamoDeltaCache.SharedCachePath;
         private readonly string submissions = Path.Combine(Path.GetTempPath(), "mofs_wamo_submissions_" + Guid.NewGuid().ToString("N") + ".tsv");
         private readonly string sourcePrefix = "wamotest_" + Guid.NewGuid().ToString("N").Substring(0, 8);
         private int runs;
 
-        static WamoRunnerTests()
-        {
-            // The runner's cache (WamoDeltaCache.SharedCachePath) lies under LocalApplicationData, which Mono
-            // takes from XDG_DATA_HOME; it is pointed at a temp folder while the path is read once.
-            string old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
-            try { CacheDb = ReadCachePath(); }
-            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string ReadCachePath() => WamoDeltaCache.SharedCachePath;
-
         public WamoRunnerTests()
         {
-            if (!CacheDb.StartsWith(DataHome, StringComparison.Ordinal))
-                throw new InvalidOperationException("WAMO cache path was read before the test could redirect it: " + CacheDb);
+            Assert.StartsWith(TestEnvironment.DataHome, CacheDb);
             // CodeBase, not Location: the test runner shadow-copies the assemblies to a temp folder.
             string dir = Path.GetDirectoryName(new Uri(typeof(WamoRunnerTests).Assembly.CodeBase).LocalPath);
             while (!File.Exists(Path.Combine(dir, "stubs", "wamo_cli"))) dir = Path.GetDirectoryName(dir);
@@ -53,7 +37,7 @@ namespace MpcObsFilmStudio.Tests
         {
             Environment.SetEnvironmentVariable("WAMO_CLI_EXE", null);
             Environment.SetEnvironmentVariable("WAMO_MPC_SUBMISSIONS", null);
-            if (Directory.Exists(DataHome)) Directory.Delete(DataHome, true);
+            if (File.Exists(CacheDb)) File.Delete(CacheDb);
             if (File.Exists(submissions)) File.Delete(submissions);
             string runsDir = Path.Combine(Path.GetDirectoryName(typeof(WamoApiRunner).Assembly.Location), "wamo_runs");
             if (Directory.Exists(runsDir))
@@ -107,7 +91,7 @@ namespace MpcObsFilmStudio.Tests
             var failed = Assert.Throws<InvalidOperationException>(() => WamoApiRunner.Run(new List<string> { LineA }, Source(), null));
             Assert.Contains("ExitCode 2", failed.Message);
 
-            string nowhere = Path.Combine(DataHome, "no_such_dir", "wamo_cli");
+            string nowhere = Path.Combine(TestEnvironment.DataHome, "no_such_dir", "wamo_cli");
             Environment.SetEnvironmentVariable("WAMO_CLI_EXE", nowhere);
             Assert.Equal(nowhere, Assert.Throws<FileNotFoundException>(() => WamoApiRunner.Run(new List<string> { LineA }, Source(), null)).FileName);
             Environment.SetEnvironmentVariable("WAMO_CLI_EXE", "");

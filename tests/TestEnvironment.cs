@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    // net48 lacks the attribute; the compiler only needs one with this name.
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace MpcObsFilmStudio.Tests
+{
+    internal static class TestEnvironment
+    {
+        /// <summary>
+        /// Per-user state (LocalApplicationData, which Mono takes from XDG_DATA_HOME: the WAMO cache,
+        /// the NEOCP probe switch) goes to a temp folder of this test run, before any test runs.
+        /// </summary>
+        public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "mofs_tests_" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        }
+    }
+}
