@@ -90,7 +90,7 @@ namespace MpcObsFilmStudio.Tests
             if (!File.Exists(cache))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(cache));
-                File.Copy(Path.Combine(ProjectPaths.Root, "data", "ObsCodes.html"), cache, true);
+                try { File.Copy(Path.Combine(ProjectPaths.Root, "data", "ObsCodes.html"), cache); } catch (IOException) { }
             }
             var lines = new List<string>();
             int[] days = { 5, 6, 8, 12 };
