@@ -233,7 +233,6 @@ namespace MpcObsFilmStudio
                 : source.Kind == "3D" ? new GenericThreeDControl()
                 : source.Kind == "4D" ? (GenericChartControlBase)new GenericFourDControl()
                 : new GenericTwoDControl();
-            owner.Dock = DockStyle.None;
             owner.Size = size;
             AnalysisSettings movieSettings = settings.Clone();
             movieSettings.ChartFontPermille = settings.MovieFontPermille;
