@@ -11,6 +11,7 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2
     {
         public void Navigate(string uri) { }
+        public void NavigateToString(string htmlContent) { }
     }
 
     public sealed class CoreWebView2InitializationCompletedEventArgs : EventArgs
