@@ -9,6 +9,9 @@ namespace System.Runtime.CompilerServices
     internal sealed class ModuleInitializerAttribute : Attribute { }
 }
 
+// Windows Forms under Mono is not safe with forms created on several test threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MpcObsFilmStudio.Tests
 {
     internal static class TestEnvironment
