@@ -2,15 +2,15 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 
+// Windows Forms under Mono is not safe with forms created on several test threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     // net48 lacks the attribute; the compiler only needs one with this name.
     [AttributeUsage(AttributeTargets.Method, Inherited = false)]
     internal sealed class ModuleInitializerAttribute : Attribute { }
 }
-
-// Windows Forms under Mono is not safe with forms created on several test threads at once.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MpcObsFilmStudio.Tests
 {
