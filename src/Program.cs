@@ -673,4 +673,15 @@ namespace MpcObsFilmStudio
             FullAndOpenReport = 2,
         }
     }
+
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
 }

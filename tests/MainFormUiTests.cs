@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MpcObsFilmStudio.Tests
+{
+    /// <summary>
+    /// Settings, help and window jobs of the main window, reached through its private methods.
+    /// Needs an X display (xvfb-run).
+    /// </summary>
+    public class MainFormUiTests
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+        private static object Call(MainForm form, string name, params object[] args)
+        {
+            return typeof(MainForm).GetMethod(name, Any).Invoke(form, args);
+        }
+
+        private static T Field<T>(MainForm form, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, Any).GetValue(form);
+        }
+
+        /// <summary>
+        /// A shown main window without saved window states, whose first-start guide and reload
+        /// prompt cannot come up.
+        /// </summary>
+        private static MainForm ShownMainForm()
+        {
+            File.Delete(WindowConfigurationStore.RuntimePath());
+            WindowLayoutStore.Clear();
+            string flag = Path.Combine(ProjectPaths.Root, "cache", "first_start_guide_seen.flag");
+            Directory.CreateDirectory(Path.GetDirectoryName(flag));
+            File.WriteAllText(flag, "test");
+            var form = new MainForm();
+            typeof(MainForm).GetField("appSettings", Any).SetValue(form, new AnalysisSettings());
+            form.WindowState = FormWindowState.Normal;
+            form.Bounds = new Rectangle(0, 0, 1200, 800);
+            form.Show();
+            return form;
+        }
+
+        private static List<Form> Children(MainForm form, int count)
+        {
+            var list = new List<Form>();
+            for (int i = 0; i < count; i++)
+            {
+                var child = new Form { MdiParent = form, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(10 * i, 10 * i, 300, 200) };
+                child.Show();
+                list.Add(child);
+            }
+            return list;
+        }
+
+        [Fact]
+        public void SettingsSavedAndLoadedBackAreReapplied()
+        {
+            string first = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".json");
+            string second = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".json");
+            using (MainForm form = ShownMainForm())
+            {
+                try
+                {
+                    typeof(MainForm).GetField("settingsFilePath", Any).SetValue(form, first);
+                    Field<AnalysisSettings>(form, "appSettings").Language = "en";
+                    Field<AnalysisSettings>(form, "appSettings").LargeFileObservationLimit = 4321;
+                    Call(form, "SaveSettingsIfKnown");
+                    Assert.Equal("en", AnalysisSettingsStore.Load(first).Language);
+                    Assert.Equal(4321, AnalysisSettingsStore.Load(first).LargeFileObservationLimit);
+
+                    AnalysisSettingsStore.Save(second, new AnalysisSettings { Language = "de", LargeFileObservationLimit = 12345 });
+                    Call(form, "LoadSettingsFile", second);
+                    Assert.Equal(second, Field<string>(form, "settingsFilePath"));
+                    Assert.Equal(12345, Field<AnalysisSettings>(form, "appSettings").LargeFileObservationLimit);
+                    Assert.True(Field<ToolStripMenuItem>(form, "germanLanguageMenuItem").Checked);
+                    Assert.False(Field<ToolStripMenuItem>(form, "englishLanguageMenuItem").Checked);
+                    Assert.Contains("12,345", Field<ToolStripStatusLabel>(form, "statusText").Text);
+                    Assert.Contains(Path.GetFileName(second), Field<ToolStripMenuItem>(form, "saveSettingsMenuItem").Text);
+
+                    // Later silent saves go to the loaded file.
+                    Field<AnalysisSettings>(form, "appSettings").Language = "en";
+                    Call(form, "SaveSettingsIfKnown");
+                    Assert.Equal("en", AnalysisSettingsStore.Load(second).Language);
+                }
+                finally
+                {
+                    File.Delete(first);
+                    File.Delete(second);
+                }
+            }
+        }
+
+        [Fact]
+        public void ArrangementsGiveGridOverlapAndCascade()
+        {
+            using (MainForm form = ShownMainForm())
+            {
+                var area = (Rectangle)Call(form, "MdiClientArea");
+                List<Form> windows = Children(form, 5);
+
+                Call(form, "ArrangeNoOverlapGrid", windows, false);
+                foreach (Form w in windows) Assert.True(area.Contains(w.Bounds), w.Bounds + " outside " + area);
+                for (int i = 0; i < windows.Count; i++)
+                    for (int j = i + 1; j < windows.Count; j++)
+                        Assert.False(windows[i].Bounds.IntersectsWith(windows[j].Bounds));
+                Assert.True(windows.Sum(w => w.Width * w.Height) > area.Width * area.Height / 2);
+
+                Call(form, "ArrangeOverlapGrid", windows, 20);
+                foreach (Form w in windows) Assert.True(area.Contains(w.Bounds));
+                Assert.Contains(windows, a => windows.Any(b => a != b && a.Bounds.IntersectsWith(b.Bounds)));
+
+                Call(form, "ArrangeVisibleCascade", windows);
+                for (int i = 1; i < windows.Count; i++)
+                {
+                    Assert.Equal(windows[0].Size, windows[i].Size);
+                    Assert.Equal(windows[i - 1].Location + new Size(28, 28), windows[i].Location);
+                }
+                foreach (Form w in windows) Assert.True(area.Contains(w.Bounds));
+
+                // One column: full width, one window below the other.
+                Call(form, "ArrangeVisibleWindows", windows, 1, 0);
+                Assert.All(windows, w => Assert.Equal(area.Width, w.Width));
+                Assert.Equal(windows.Select(w => w.Top).OrderBy(y => y), windows.Select(w => w.Top));
+                Assert.Equal(area.Height / 5, windows[1].Top - windows[0].Top);
+            }
+        }
+
+        [Fact]
+        public void StartupLayoutShowsStandardWindowsAndResetRestoresDefaults()
+        {
+            using (MainForm form = ShownMainForm())
+            {
+                typeof(MainForm).GetField("startupWindowStates", Any).SetValue(form, new Dictionary<string, WindowConfigurationState>());
+                Call(form, "ApplyStartupWindowLayout");
+                var windows = Field<Dictionary<string, Form>>(form, "mdiWindows");
+                var visible = windows.Where(p => p.Value.Visible).Select(p => p.Key).OrderBy(k => k).ToList();
+                Assert.Equal(new[] { "chart_altaz", "chart_classes", "chart_elongation", "chart_magnitude", "chart_sky", "input", "report", "table" }, visible);
+                var shown = windows.Values.Where(w => w.Visible).ToList();
+                Assert.DoesNotContain(shown, a => shown.Any(b => a != b && a.Bounds.IntersectsWith(b.Bounds)));
+
+                Call(form, "ResetWindowLayout");
+                var defaults = Field<Dictionary<string, Rectangle>>(form, "defaultWindowBounds");
+                Assert.All(windows, p => Assert.Equal(defaults[p.Key], p.Value.Bounds));
+            }
+        }
+
+        [Fact]
+        public void ScrollbarAndFlashWorkWithoutUser32()
+        {
+            using (MainForm form = ShownMainForm())
+            {
+                MdiClient client = form.Controls.OfType<MdiClient>().Single();
+                List<Form> windows = Children(form, 2);
+                Assert.False(NativeMethods.HasHorizontalScrollbar(client.Handle));
+                windows[1].Left = client.ClientSize.Width - 50;
+                Assert.True(NativeMethods.HasHorizontalScrollbar(client.Handle));
+                Assert.False(NativeMethods.HasHorizontalScrollbar(IntPtr.Zero));
+
+                windows[0].Text = "Tabelle";
+                NativeMethods.Flash(windows[0].Handle);
+                bool marked = false;
+                for (int i = 0; i < 40; i++)
+                {
+                    Application.DoEvents();
+                    marked |= windows[0].Text != "Tabelle";
+                    Thread.Sleep(50);
+                }
+                Assert.True(marked);
+                Assert.Equal("Tabelle", windows[0].Text);
+            }
+        }
+
+        [Fact]
+        public void HelpFilesExistAndNameEveryMenu()
+        {
+            using (var form = new MainForm())
+            {
+                var menus = form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Select(m => m.Text.Replace("&", "")).ToList();
+                foreach (string lang in new[] { "de", "en" })
+                {
+                    string html = (string)Call(form, "HelpFilePath", lang, false);
+                    string pdf = (string)Call(form, "HelpFilePath", lang, true);
+                    Assert.True(File.Exists(html), html);
+                    Assert.True(File.Exists(pdf), pdf);
+                    Assert.StartsWith("%PDF", File.ReadAllText(pdf).Substring(0, 4));
+                    string text = File.ReadAllText(html);
+                    foreach (string menu in menus) Assert.Contains(menu, text);
+                }
+                Assert.EndsWith(Path.Combine("help", "help_de.html"), (string)Call(form, "HelpFilePath", "xx", false));
+            }
+        }
+    }
+}
