@@ -50,9 +50,13 @@ namespace MpcObsFilmStudio
             RememberRecent(path);
         }
 
-        public static List<string> Recent()
+        public static List<string> Recent() { return Recent(RecentPath()); }
+
+        /// <summary>
+        /// Recent list kept in the given registry file; the recent input files use it as well.
+        /// </summary>
+        public static List<string> Recent(string registry)
         {
-            string registry = RecentPath();
             if (!File.Exists(registry)) return new List<string>();
             try
             {
@@ -65,7 +69,9 @@ namespace MpcObsFilmStudio
             catch { return new List<string>(); }
         }
 
-        public static void RememberRecent(string path)
+        public static void RememberRecent(string path) { RememberRecent(RecentPath(), path); }
+
+        public static void RememberRecent(string registry, string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return;
             try
@@ -74,10 +80,10 @@ namespace MpcObsFilmStudio
                 var list = new List<string> { full };
                 // The new path goes first and any older copy of it is removed, so the list runs
                 // from most recent to oldest.
-                list.AddRange(Recent().Where(x => !string.Equals(x, full, StringComparison.OrdinalIgnoreCase)));
+                list.AddRange(Recent(registry).Where(x => !string.Equals(x, full, StringComparison.OrdinalIgnoreCase)));
                 list = list.Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                Directory.CreateDirectory(Path.GetDirectoryName(RecentPath()));
-                File.WriteAllLines(RecentPath(), list.ToArray(), Encoding.UTF8);
+                Directory.CreateDirectory(Path.GetDirectoryName(registry));
+                File.WriteAllLines(registry, list.ToArray(), Encoding.UTF8);
             }
             catch { }
         }

@@ -22,7 +22,7 @@ namespace MpcObsFilmStudio
                 appSettings.MovieCompressionCrf,
                 appSettings.MovieEndPauseSeconds,
                 appSettings.SortByTime ? "Zeit" : "Eingabereihenfolge",
-                appSettings.AccuracyMode == CalcAccuracyMode.Fast ? "schnell" : "präzise Näherung",
+                appSettings.AccuracyMode == AstronomyAccuracyMode.Fast ? "schnell" : "präzise Näherung",
                 appSettings.PointMagnitudeMin,
                 appSettings.PointMagnitudeMax,
                 appSettings.PointsEqualSize  ? appSettings.PointPixelMin.ToString("0.0", CultureInfo.InvariantCulture) + "px gleich" : appSettings.PointPixelMin.ToString("0.0", CultureInfo.InvariantCulture) + "-" + appSettings.PointPixelMax.ToString("0.0", CultureInfo.InvariantCulture) + "px " + (appSettings.PointSizeLogarithmic ? "log" : "linear"),
