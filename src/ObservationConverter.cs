@@ -136,7 +136,7 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
  /// coordinate block padded with ten blanks, magnitude, then the station right-aligned into columns
  /// 78-80. The result is always exactly 80 characters, cut or padded.
  /// </summary>
- static string FormatObs80(string objectId,DateTime? time,double? raDeg,double? decDeg,string mag,string band,string stn){string id=FitLeft(objectId,12);string date=time.HasValue?FormatMpcDate(time.Value):"     00 00.00000";string coord=FormatCoord(raDeg,decDeg);string magText=FormatMag(mag,band);string line=id+"  C"+date+" "+coord+"          "+magText;line=line.PadRight(77)+FitRight(stn,3);return line.Length<=80?line.PadRight(80):line.Substring(0,80);}
+ static string FormatObs80(string objectId,DateTime? time,double? raDeg,double? decDeg,string mag,string band,string stn){int number;string id=ObjectDesignationDecoder.TryPackedPermanentNumberDesignation(objectId,out number)&&(objectId??"").Trim().Length==5?objectId.Trim().PadRight(12):FitLeft(objectId,12);string date=time.HasValue?FormatMpcDate(time.Value):"     00 00.00000";string coord=FormatCoord(raDeg,decDeg);string magText=FormatMag(mag,band);string line=id+"  C"+date+" "+coord+"          "+magText;line=line.PadRight(77)+FitRight(stn,3);return line.Length<=80?line.PadRight(80):line.Substring(0,80);}
  /// <summary>
  /// The day field carries the time of day as a fraction. Example: the 5th at 12:00:00 gives 5.5,
  /// printed as "05.50000".
@@ -153,7 +153,7 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
  /// Without a parseable magnitude the field is five blanks. The band defaults to V and is cut to
  /// one character.
  /// </summary>
- static string FormatMag(string mag,string band){double v; if(!double.TryParse((mag??"").Replace(',','.'),System.Globalization.NumberStyles.Float,CultureInfo.InvariantCulture,out v))return "     "; string b=string.IsNullOrWhiteSpace(band)?"V":band.Trim().Substring(0,1); return string.Format(CultureInfo.InvariantCulture,"{0,4:0.0}{1}",v,b);}
+ static string FormatMag(string mag,string band){double v; if(!double.TryParse((mag??"").Replace(',','.'),System.Globalization.NumberStyles.Float,CultureInfo.InvariantCulture,out v))return "     "; string b=string.IsNullOrWhiteSpace(band)?"V":band.Trim().Substring(0,1); return string.Format(CultureInfo.InvariantCulture,"{0,4:0.0} {1}",v,b);}
  /// <summary>
  /// The whole part of the day becomes the date (at least 1) and the fraction is added as time, so
  /// "2020 03 05.25000" yields 2020-03-05 06:00 UTC. Month or day out of range returns null instead

@@ -32,6 +32,10 @@ namespace MpcObsFilmStudio.Tests
             Assert.EndsWith("G96", result.Obs80Lines[0]);
             Assert.Equal("K24A01A", result.Obs80Lines[0].Substring(5, 7));
             Assert.Equal("433", ObservationConverter.ParseObs80(result.Obs80Lines[1]).ObjectId);
+            // Fixed columns: a number in 1-5, magnitude in 66-70 and band in 71.
+            Assert.StartsWith("00433 ", result.Obs80Lines[1]);
+            Assert.Equal(20.5, ObservationConverter.ParseObs80(result.Obs80Lines[0]).Magnitude);
+            Assert.Equal("V", ObservationConverter.ParseObs80(result.Obs80Lines[1]).Band);
             Assert.Equal(2, result.RejectedCount);
             Assert.True(ObservationConverter.LooksLikeAdesText(Ades));
             Assert.False(ObservationConverter.LooksLikeAdesText(LineG96));
