@@ -72,6 +72,9 @@ namespace MpcObsFilmStudio
             xBox = new ComboBox { Width = 110, DropDownStyle = ComboBoxStyle.DropDownList, DataSource = ObservationValueCatalog.NumericDefinitions() };
             yBox = new ComboBox { Width = 110, DropDownStyle = ComboBoxStyle.DropDownList, DataSource = ObservationValueCatalog.NumericDefinitions().ToList() };
             zBox = new ComboBox { Width = 110, DropDownStyle = ComboBoxStyle.DropDownList, DataSource = ObservationValueCatalog.NumericDefinitions().ToList() };
+            // A combo fills its list only in a binding context; an own one lets the selections and
+            // presets below take effect before the control sits in a form (the film draws it so).
+            foreach (ComboBox box in new[] { xBox, yBox, zBox }) box.BindingContext = new BindingContext();
             logXButton = MakeToggleButton("Log X", "x-Achse logarithmisch darstellen. Werte <= 0 werden ausgelassen.");
             logYButton = MakeToggleButton("Log Y", "y-Achse logarithmisch darstellen. Werte <= 0 werden ausgelassen.");
             logZButton = MakeToggleButton("Log Z", "z-Achse logarithmisch darstellen. Werte <= 0 werden ausgelassen.");

@@ -39,6 +39,9 @@ namespace MpcObsFilmStudio
             // object share one CurrencyManager in WinForms, so picking an X value would also move
             // the Y selection.
             yBox = new ComboBox { Width = 125, DropDownStyle = ComboBoxStyle.DropDownList, DataSource = ObservationValueCatalog.NumericDefinitions().ToList() };
+            // A combo fills its list only in a binding context; an own one lets the selections and
+            // presets below take effect before the control sits in a form (the film draws it so).
+            foreach (ComboBox box in new[] { xBox, yBox }) box.BindingContext = new BindingContext();
             logXButton = MakeToggleButton("Log X", "x-Achse logarithmisch darstellen. Werte <= 0 werden ausgelassen.");
             logYButton = MakeToggleButton("Log Y", "y-Achse logarithmisch darstellen. Werte <= 0 werden ausgelassen.");
             monoButton = MakeToggleButton("mono", "Punkte einfarbig darstellen, unabhängig von Objektklassen.");

@@ -166,6 +166,19 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void FreeChartTakesThePresetAxesBeforeItSitsInAForm()
+        {
+            // The film draws a saved 1D-4D selection on a chart that is never shown.
+            using (var twoD = new GenericTwoDControl())
+            using (var oneD = new GenericOneDControl())
+            {
+                twoD.ApplyPreset(new GenericChartPreset { Kind = "2D", XId = "ra_h", YId = "mag" });
+                oneD.ApplyPreset(new GenericChartPreset { Kind = "1D", ValueId = "sun_elon", Bins = 12 });
+                Assert.Equal("ra_h mag sun_elon", twoD.CurrentPreset().XId + " " + twoD.CurrentPreset().YId + " " + oneD.CurrentPreset().ValueId);
+            }
+        }
+
+        [Fact]
         public void CancelDuringEncodingLeavesNoMp4()
         {
             string dir = NewFolder();
