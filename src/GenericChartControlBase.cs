@@ -76,11 +76,19 @@ namespace MpcObsFilmStudio {
             bool canPaint = IsHandleCreated && Visible && (parent == null || parent.WindowState != FormWindowState.Minimized);
             if (canPaint) {
                 pendingGenericRepaint = false;
-                Invalidate(true);
+                InvalidateTree(this);
             }
             else {
                 pendingGenericRepaint = true;
             }
+        }
+
+        /// <summary>
+        /// Under Mono Invalidate(true) reaches only the direct children, and the plot sits deeper.
+        /// </summary>
+        private static void InvalidateTree(Control control) {
+            control.Invalidate();
+            foreach (Control child in control.Controls) InvalidateTree(child);
         }
 
         protected override void OnVisibleChanged(EventArgs e) {
