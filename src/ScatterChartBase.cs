@@ -426,13 +426,15 @@ namespace MpcObsFilmStudio
 
         /// <summary>
         /// Grid lines and tick labels, X with about seven intervals (five for dates) and Y with
-        /// about six. Returns the widest Y label for placing the rotated Y title.
+        /// about six, fewer where the labels would not fit. Returns the widest Y label for placing
+        /// the rotated Y title.
         /// </summary>
         private float DrawGrid(IChartCanvas c, PlotFrame f, Font font, AxisSpec ax, AxisSpec ay)
         {
             Color grid = GridColor;
             double spanX = f.X1 - f.X0, spanY = f.Y1 - f.Y0;
-            double stepX = AxisStep(ax, spanX / (ax.Utc ? 5.0 : 7.0));
+            double fitX = f.Plot.Width / (c.Measure(FormatAxisValue(ax, f.X1, spanX, false), font).Width + 10);
+            double stepX = AxisStep(ax, spanX / Math.Max(1.0, Math.Min(ax.Utc ? 5.0 : 7.0, fitX)));
             for (double t = Math.Ceiling(f.X0 / stepX) * stepX; t <= f.X1 + stepX * 0.001; t += stepX)
             {
                 float x = f.MapX(t);
@@ -440,7 +442,7 @@ namespace MpcObsFilmStudio
                 c.Text(FormatAxisValue(ax, t, spanX, false), font, Color.Black, x, f.Plot.Bottom + 4, 1, false);
             }
             float widest = 0;
-            double stepY = AxisStep(ay, spanY / 6.0);
+            double stepY = AxisStep(ay, spanY / Math.Max(1.0, Math.Min(6.0, f.Plot.Height / (font.Height * 1.5))));
             for (double t = Math.Ceiling(f.Y0 / stepY) * stepY; t <= f.Y1 + stepY * 0.001; t += stepY)
             {
                 float y = f.MapY(t);
