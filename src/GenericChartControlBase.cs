@@ -76,7 +76,7 @@ namespace MpcObsFilmStudio {
             bool canPaint = IsHandleCreated && Visible && (parent == null || parent.WindowState != FormWindowState.Minimized);
             if (canPaint) {
                 pendingGenericRepaint = false;
-                Invalidate(true);
+                InvalidateTree(this);
             }
             else {
                 pendingGenericRepaint = true;
@@ -87,6 +87,8 @@ namespace MpcObsFilmStudio {
             base.OnVisibleChanged(e);
             if (Visible && pendingGenericRepaint) RequestGenericRepaint();
         }
+        /// <summary>Mono's Invalidate(true) reaches only direct children; the plot sits deeper in the shell.</summary>
+        private static void InvalidateTree(Control control) { control.Invalidate(); foreach (Control child in control.Controls) InvalidateTree(child); }
         protected void RaiseSaveRequested() { if (SaveRequested != null) SaveRequested(this, EventArgs.Empty); }
         protected void SaveLast(string kind) { GenericChartPresetStore.SaveLast(kind, CurrentPreset()); }
         protected void UpdateScaledFont() {
