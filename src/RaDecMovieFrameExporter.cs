@@ -92,7 +92,7 @@ namespace MpcObsFilmStudio
             }
             if (plan.OutroFrames > 0)
             {
-                string music = String.IsNullOrWhiteSpace(musicInfo) ? "Musik: keine" : "Musik: " + musicInfo;
+                string music = String.IsNullOrWhiteSpace(musicInfo) ? "Musik: keine" : musicInfo.StartsWith("Musik", StringComparison.Ordinal) ? musicInfo : "Musik: " + musicInfo;
                 writer.WriteCard(plan, settings, "Technische Details", new[]
                 {
                     "Quelle: " + sourceName,

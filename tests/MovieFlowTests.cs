@@ -227,6 +227,10 @@ namespace MpcObsFilmStudio.Tests
                 Assert.Contains("Länge: " + plan.EffectiveLengthSeconds + " s", manifest);
                 Assert.Contains("Musik: ohne Musik", manifest);
                 Assert.Contains("PNG-Frames: " + dir, manifest);
+
+                // A music credit already names itself ("Musik: ..."), as MusicSelectionDialog and the file picker give it.
+                using (var form = new MainForm()) Call(form, "WriteMovieManifest", txtPath, 42, plan, options, "Musik: ruhe.wav (vom Anwender gewählt).", htmlPath, dir);
+                Assert.Contains(Environment.NewLine + "Musik: ruhe.wav (vom Anwender gewählt)." + Environment.NewLine, File.ReadAllText(txtPath, Encoding.UTF8));
             }
             finally
             {
