@@ -443,7 +443,8 @@ namespace MpcObsFilmStudio
             }
             try
             {
-                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+                // Mono on Linux cannot shell-execute a document ("Access denied"); xdg-open opens it there.
+                Process.Start(Path.DirectorySeparatorChar == '\\' ? new ProcessStartInfo(path) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false });
             }
             catch (Exception ex)
             {
