@@ -95,8 +95,6 @@ namespace MpcObsFilmStudio {
             base.OnVisibleChanged(e);
             if (Visible && pendingGenericRepaint) RequestGenericRepaint();
         }
-        /// <summary>Mono's Invalidate(true) reaches only direct children; the plot sits deeper in the shell.</summary>
-        private static void InvalidateTree(Control control) { control.Invalidate(); foreach (Control child in control.Controls) InvalidateTree(child); }
         protected void RaiseSaveRequested() { if (SaveRequested != null) SaveRequested(this, EventArgs.Empty); }
         protected void SaveLast(string kind) { GenericChartPresetStore.SaveLast(kind, CurrentPreset()); }
         protected void UpdateScaledFont() {
