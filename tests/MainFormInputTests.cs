@@ -42,18 +42,6 @@ namespace MpcObsFilmStudio.Tests
 
         private static DateTime Utc(int day, int hour) { return new DateTime(2024, 3, day, hour, 0, 0, DateTimeKind.Utc); }
 
-        /// <summary>
-        /// The station catalog reads its cache first; seeding it from the bundled file keeps the
-        /// tests off the network.
-        /// </summary>
-        static MainFormInputTests()
-        {
-            string cache = Path.Combine(ProjectPaths.Root, "cache", "ObsCodes.html");
-            if (File.Exists(cache)) return;
-            Directory.CreateDirectory(Path.GetDirectoryName(cache));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "ObsCodes.html"), cache);
-        }
-
         private static MainForm NewForm() { return new MainForm(); }
 
         private static string TempFile(string extension, IEnumerable<string> lines)

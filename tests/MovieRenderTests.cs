@@ -85,13 +85,6 @@ namespace MpcObsFilmStudio.Tests
 
         private static List<ObservationRecord> AnalysedRecords()
         {
-            // The bundled station list stands in for the MPC download.
-            string cache = Path.Combine(ProjectPaths.Root, "cache", "ObsCodes.html");
-            if (!File.Exists(cache))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(cache));
-                try { File.Copy(Path.Combine(ProjectPaths.Root, "data", "ObsCodes.html"), cache); } catch (IOException) { }
-            }
             var lines = new List<string>();
             int[] days = { 5, 6, 8, 12 };
             for (int i = 0; i < days.Length; i++)

@@ -15,15 +15,9 @@ namespace MpcObsFilmStudio.Tests
             return (id12 + "  C" + date + " " + ra + " " + dec).PadRight(65) + mag.PadRight(12) + code;
         }
 
-        /// <summary>Two observations analysed at bundled stations; the bundled list seeds the cache so nothing is downloaded.</summary>
+        /// <summary>Two observations analysed at bundled stations.</summary>
         private static List<ObservationRecord> Analysed()
         {
-            string cache = Path.Combine(ProjectPaths.Root, "cache", "ObsCodes.html");
-            if (!File.Exists(cache))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(cache));
-                try { File.Copy(Path.Combine(ProjectPaths.Root, "data", "ObsCodes.html"), cache); } catch (IOException) { }
-            }
             var lines = new[]
             {
                 Obs80("     K24A01B", "2024 01 05.12345", "10 20 30.12", "+15 30 45.1", "19.5 G", "G96"),

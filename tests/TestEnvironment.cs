@@ -17,8 +17,9 @@ namespace MpcObsFilmStudio.Tests
     internal static class TestEnvironment
     {
         /// <summary>
-        /// Per-user state (LocalApplicationData, which Mono takes from XDG_DATA_HOME: the WAMO cache,
-        /// the NEOCP probe switch) goes to a temp folder of this test run, before any test runs.
+        /// Before any test runs: the station catalog's cache is seeded from the bundled list, so no
+        /// test goes to the network for it, and per-user state (LocalApplicationData, which Mono
+        /// takes from XDG_DATA_HOME: the WAMO cache, the NEOCP probe switch) goes to a temp folder.
         /// </summary>
         public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "mofs_tests_" + Guid.NewGuid().ToString("N"));
 
@@ -26,6 +27,9 @@ namespace MpcObsFilmStudio.Tests
         internal static void Initialize()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+            string cache = Path.Combine(ProjectPaths.Root, "cache", "ObsCodes.html");
+            Directory.CreateDirectory(Path.GetDirectoryName(cache));
+            File.Copy(Path.Combine(ProjectPaths.Root, "data", "ObsCodes.html"), cache, true);
         }
     }
 }
