@@ -1,12 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Globalization;
 using System.Linq;
-using System.Security;
-using System.Text;
-using System.Windows.Forms;
 
 namespace MpcObsFilmStudio
 {
