@@ -136,7 +136,7 @@ namespace MpcObsFilmStudio {
             string fmt = decimals <= 0 ? "0" : "0." + new string('#', decimals);
             return value.ToString(fmt, CultureInfo.InvariantCulture);
         }
-        protected static double NiceStep(double raw) {
+        protected internal static double NiceStep(double raw) {
             // Rounds up to 1, 2, 5 or 10 times a power of ten. For example, 0.37 rounds to 0.5 and
             // 230 rounds to 500. A non-positive or non-finite input yields 1.
             if (raw <= 0 || double.IsNaN(raw) || double.IsInfinity(raw)) return 1;

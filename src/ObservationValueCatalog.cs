@@ -129,7 +129,7 @@ namespace MpcObsFilmStudio
             return value;
         }
 
-        private static double SignedAngleDeg(double value)
+        internal static double SignedAngleDeg(double value)
         {
             // C# % keeps the sign of the dividend, so negative input needs the correction below.
             // Example: -190 becomes -10 % 360 = -10, then 350, then 170.

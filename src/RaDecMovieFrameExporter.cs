@@ -330,7 +330,7 @@ namespace MpcObsFilmStudio
 
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = ffmpeg;
-            psi.Arguments = String.Join(" ", args.Select(x => "\"" + x.Replace("\"", "\\\"") + "\"").ToArray());
+            psi.Arguments = String.Join(" ", args.Select(WamoApiRunner.QuoteArg).ToArray());
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;

@@ -528,14 +528,11 @@ namespace MpcObsFilmStudio
         /// </summary>
         private static double AxisStep(AxisSpec axis, double raw)
         {
-            if (raw <= 0 || double.IsNaN(raw) || double.IsInfinity(raw)) return 1;
             double[] preferred = axis.Steps == AxisSteps.Hours && raw > 1 ? new double[] { 2, 3, 6, 12 } : axis.Steps == AxisSteps.Degrees && raw > 10 ? new double[] { 15, 30, 45, 90, 180 } : null;
             if (preferred != null) foreach (double p in preferred) if (p >= raw) return p;
             // Log axes step whole decades once the range spans about two of them.
             if (axis.Log && raw > 0.3) raw = Math.Max(1, raw);
-            double expo = Math.Floor(Math.Log10(raw));
-            double fraction = raw / Math.Pow(10, expo);
-            return (fraction <= 1 ? 1 : fraction <= 2 ? 2 : fraction <= 5 ? 5 : 10) * Math.Pow(10, expo);
+            return GenericChartControlBase.NiceStep(raw);
         }
 
         /// <summary>

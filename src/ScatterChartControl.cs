@@ -100,7 +100,7 @@ namespace MpcObsFilmStudio
                 case ChartKind.OppositionOffset: x = ObservationValueCatalog.Find("opp_dra").Numeric(rec); y = ObservationValueCatalog.Find("opp_ddec").Numeric(rec); break;
                 case ChartKind.MoonOffset:
                     // RA difference folded into -180..180, as for the opposition point.
-                    x = rec.RaDeg.HasValue && rec.MoonRaDeg.HasValue ? ((rec.RaDeg.Value - rec.MoonRaDeg.Value) % 360.0 + 540.0) % 360.0 - 180.0 : (double?)null;
+                    x = rec.RaDeg.HasValue && rec.MoonRaDeg.HasValue ? ObservationValueCatalog.SignedAngleDeg(rec.RaDeg.Value - rec.MoonRaDeg.Value) : (double?)null;
                     y = rec.DecDeg.HasValue && rec.MoonDecDeg.HasValue ? rec.DecDeg.Value - rec.MoonDecDeg.Value : (double?)null;
                     break;
                 case ChartKind.DecAltitude: x = rec.DecDeg; y = rec.ObjectAltDeg; break;

@@ -152,7 +152,7 @@ namespace MpcObsFilmStudio
             }
         }
 
-        private static string QuoteArg(string value)
+        internal static string QuoteArg(string value)
         {
             value = value ?? "";
             return "\"" + value.Replace("\"", "\\\"") + "\"";
