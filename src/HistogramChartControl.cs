@@ -110,7 +110,7 @@ namespace MpcObsFilmStudio
         /// Lines, bars and texts of one histogram in pixel positions. Texts keep GDI+'s top-left
         /// position plus an anchor, so the SVG writer can place them the same way.
         /// </summary>
-        internal sealed class BarModel
+        private sealed class BarModel
         {
             public const int NormalRole = 0, TitleRole = 1, LabelRole = 2;
             public sealed class Line { public float X1, Y1, X2, Y2; public Color Color; }

@@ -28,7 +28,7 @@ namespace MpcObsFilmStudio
         /// All six classes get a bar, also with a count of 0; no records at all give no slices, so
         /// the chart shows "Keine Werte".
         /// </summary>
-        internal static List<HistogramSlice> BuildSlices(List<ObservationRecord> records, bool useClassColors)
+        private static List<HistogramSlice> BuildSlices(List<ObservationRecord> records, bool useClassColors)
         {
             List<ObservationRecord> list = (records ?? new List<ObservationRecord>()).Where(x => x != null).ToList();
             if (list.Count == 0) return new List<HistogramSlice>();

@@ -32,7 +32,7 @@ namespace MpcObsFilmStudio
         /// blanks go to "(leer)". A bucket is labelled with the first spelling met. Bars are ordered
         /// by count descending, then by label, so ties keep a fixed order.
         /// </summary>
-        internal static List<HistogramSlice> BuildSlices(List<ObservationRecord> records, Obs80HistogramKind kind)
+        private static List<HistogramSlice> BuildSlices(List<ObservationRecord> records, Obs80HistogramKind kind)
         {
             return (records ?? new List<ObservationRecord>()).Where(x => x != null).Select(x => Bucket(x, kind))
                 .GroupBy(x => x, StringComparer.OrdinalIgnoreCase).Select(x => new { Label = x.First(), Count = x.Count() })

@@ -23,7 +23,7 @@ namespace MpcObsFilmStudio
         /// first and after the last filled class are dropped, so the bars cover the data's range;
         /// empty classes in between stay as gaps.
         /// </summary>
-        internal static List<HistogramSlice> BuildSlices(List<WamoDeltaRecord> records)
+        private static List<HistogramSlice> BuildSlices(List<WamoDeltaRecord> records)
         {
             int[] counts = new int[Limits.Length];
             foreach (WamoDeltaRecord rec in records ?? new List<WamoDeltaRecord>())
