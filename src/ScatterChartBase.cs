@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Windows.Forms;
 
@@ -707,7 +708,6 @@ namespace MpcObsFilmStudio
                 return c.A < 255 ? s + " " + attribute + "-opacity=\"" + (c.A / 255.0).ToString("0.###", Inv) + "\"" : s;
             }
             private static string Role(string role) { return string.IsNullOrEmpty(role) ? "" : " class=\"" + role + "\""; }
-            private static string Escape(string text) { return (text ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;"); }
             public SizeF Measure(string text, Font font) { return mg.MeasureString(text ?? "", font); }
             public void Fill(Color color, float x, float y, float w, float h, string role)
             {
@@ -741,7 +741,7 @@ namespace MpcObsFilmStudio
                 if (font.Bold) sb.Append(" font-weight=\"bold\"");
                 if (anchor != "start") sb.Append(" text-anchor=\"").Append(anchor).Append('"');
                 if (vertical) sb.Append(" transform=\"rotate(-90 ").Append(N(x)).Append(' ').Append(N(y)).Append(")\"");
-                sb.Append(' ').Append(Paint("fill", color)).Append('>').Append(Escape(text)).Append("</text>\n");
+                sb.Append(' ').Append(Paint("fill", color)).Append('>').Append(SecurityElement.Escape(text)).Append("</text>\n");
             }
             public override string ToString() { return sb.ToString() + "</svg>\n"; }
             public void Dispose() { mg.Dispose(); measureBitmap.Dispose(); }
