@@ -14,6 +14,7 @@ namespace MpcObsFilmStudio
     internal sealed class ScatterChartControl : ScatterChartBase
     {
         private static readonly StarPoint[] Stars = MakeStars();
+        private static readonly ObservationValueDefinition OppositionRa = ObservationValueCatalog.Find("opp_dra"), OppositionDec = ObservationValueCatalog.Find("opp_ddec");
         private List<ObservationRecord> records = new List<ObservationRecord>();
         private double minimumAltitude;
         private int skyAlphaPercent = 100;
@@ -97,7 +98,7 @@ namespace MpcObsFilmStudio
                 case ChartKind.SkyMap: x = raHours; y = rec.DecDeg; break;
                 case ChartKind.Elongation: x = rec.SunElongationDeg; y = rec.MoonElongationDeg; break;
                 case ChartKind.AltAz: x = rec.ObjectAzDeg; y = rec.ObjectAltDeg; break;
-                case ChartKind.OppositionOffset: x = ObservationValueCatalog.Find("opp_dra").Numeric(rec); y = ObservationValueCatalog.Find("opp_ddec").Numeric(rec); break;
+                case ChartKind.OppositionOffset: x = OppositionRa.Numeric(rec); y = OppositionDec.Numeric(rec); break;
                 case ChartKind.MoonOffset:
                     // RA difference folded into -180..180, as for the opposition point.
                     x = rec.RaDeg.HasValue && rec.MoonRaDeg.HasValue ? ObservationValueCatalog.SignedAngleDeg(rec.RaDeg.Value - rec.MoonRaDeg.Value) : (double?)null;
