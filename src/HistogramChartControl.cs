@@ -65,8 +65,9 @@ namespace MpcObsFilmStudio
             {
                 BarModel m = BarModel.Build(g, new Rectangle(Point.Empty, size), title, fileName, slices ?? new List<HistogramSlice>(), font);
                 StringBuilder sb = new StringBuilder();
-                sb.Append("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"").Append(size.Width).Append("\" height=\"").Append(size.Height).Append("\" viewBox=\"0 0 ").Append(size.Width).Append(' ').Append(size.Height).Append("\" font-family=\"Segoe UI, Arial, sans-serif\">\n");
-                sb.Append("<rect x=\"0\" y=\"0\" width=\"").Append(size.Width).Append("\" height=\"").Append(size.Height).Append("\" fill=\"#ffffff\"/>\n");
+                string w = size.Width.ToString(CultureInfo.InvariantCulture), h = size.Height.ToString(CultureInfo.InvariantCulture);
+                sb.Append("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"").Append(w).Append("\" height=\"").Append(h).Append("\" viewBox=\"0 0 ").Append(w).Append(' ').Append(h).Append("\" font-family=\"Segoe UI, Arial, sans-serif\">\n");
+                sb.Append("<rect x=\"0\" y=\"0\" width=\"").Append(w).Append("\" height=\"").Append(h).Append("\" fill=\"#ffffff\"/>\n");
                 foreach (BarModel.Line l in m.Lines) sb.Append("<line x1=\"").Append(F(l.X1)).Append("\" y1=\"").Append(F(l.Y1)).Append("\" x2=\"").Append(F(l.X2)).Append("\" y2=\"").Append(F(l.Y2)).Append("\" stroke=\"").Append(Hex(l.Color)).Append("\" stroke-width=\"1\"/>\n");
                 foreach (BarModel.Bar b in m.Bars) sb.Append("<rect x=\"").Append(F(b.Rect.X)).Append("\" y=\"").Append(F(b.Rect.Y)).Append("\" width=\"").Append(F(b.Rect.Width)).Append("\" height=\"").Append(F(b.Rect.Height)).Append("\" fill=\"").Append(Hex(b.Color)).Append("\"><title>").Append(SecurityElement.Escape(b.Label ?? "")).Append(": ").Append(b.Count.ToString(CultureInfo.InvariantCulture)).Append("</title></rect>\n");
                 Font[] fonts = m.MakeFonts();
