@@ -190,7 +190,8 @@ namespace MpcObsFilmStudio
                 scatter.SetSkyBackgroundAlphaPercent(scatterKind == ChartKind.OppositionOffset ? settings.OppositionSkyFadePercent : state.SkyBackgroundAlphaPercent);
                 if (scatterKind == ChartKind.SkyMap) scatter.SetSkyMapStyle(SkyMapStyle.Photographic);
                 if (scatterKind == ChartKind.AltAz || scatterKind == ChartKind.DecAltitude) scatter.SetAltAzMinimumAltitude(settings.AltAzMinimumAltitudeDeg);
-                return new SegmentChart(scatter, scatter, observations.Nights, n => { scatter.SetRecords(observations.UpTo(n)); scatter.SetRangeTrim(state.XLowerTrim, state.XUpperTrim, state.YLowerTrim, state.YUpperTrim); });
+                scatter.SetRangeTrim(state.XLowerTrim, state.XUpperTrim, state.YLowerTrim, state.YUpperTrim);
+                return new SegmentChart(scatter, scatter, observations.Nights, n => scatter.SetRecords(observations.UpTo(n)));
             }
             switch (selection.Kind)
             {
@@ -207,7 +208,8 @@ namespace MpcObsFilmStudio
                     delta.SetClassMask(state.ClassMask);
                     delta.SetPointDensityMode(settings.UsePointDensityMode, settings.PointDensityThreshold);
                     delta.SetLogarithmicY(state.LogarithmicY);
-                    return new SegmentChart(delta, delta, wamo.Nights, n => { delta.SetRecords(wamo.UpTo(n)); delta.SetRangeTrim(state.XLowerTrim, state.XUpperTrim, state.YLowerTrim, state.YUpperTrim); });
+                    delta.SetRangeTrim(state.XLowerTrim, state.XUpperTrim, state.YLowerTrim, state.YUpperTrim);
+                    return new SegmentChart(delta, delta, wamo.Nights, n => delta.SetRecords(wamo.UpTo(n)));
                 case MovieChartKind.WamoDeltaHistogram:
                     WamoDeltaHistogramControl deltaHistogram = new WamoDeltaHistogramControl { Size = size };
                     deltaHistogram.SetCurrentFileName(sourceName);
