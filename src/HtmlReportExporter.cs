@@ -13,31 +13,18 @@ namespace MpcObsFilmStudio
     /// </summary>
     internal static class HtmlReportExporter
     {
-        private static readonly KeyValuePair<string, Func<ObservationRecord, string>>[] Columns =
+        /// <summary>
+        /// Report column headers with the analysis grid column whose text MainForm.GridValue gives,
+        /// so the report shows the grid's formats.
+        /// </summary>
+        private static readonly string[][] Columns =
         {
-            Column("Objekt", r => r.ObjectId),
-            Column("Klasse", r => ObjectClassInfo.Label(r.ObjectClass)),
-            Column("UTC", r => r.TimeUtc.HasValue ? r.TimeUtc.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : ""),
-            Column("RA", r => FormatRaHms(r.RaDeg)),
-            Column("DEC", r => FormatDecDms(r.DecDeg)),
-            Column("Mag", r => Number(r.Magnitude, 2)),
-            Column("Obs", r => r.ObservatoryCode),
-            Column("Station", r => r.ObservatoryName),
-            Column("Sonne RA h", r => Number(r.SunRaDeg / 15d, 5)),
-            Column("Sonne DEC", r => Number(r.SunDecDeg, 3)),
-            Column("Mond RA h", r => Number(r.MoonRaDeg / 15d, 5)),
-            Column("Mond DEC", r => Number(r.MoonDecDeg, 3)),
-            Column("Elong. Sonne", r => Number(r.SunElongationDeg, 2)),
-            Column("Elong. Opp.", r => Number(r.OppositionElongationDeg, 2)),
-            Column("Elong. Mond", r => Number(r.MoonElongationDeg, 2)),
-            Column("Mond %", r => Number(r.MoonIlluminationPercent, 1)),
-            Column("Sonne Az", r => Number(r.SunAzDeg, 2)),
-            Column("Sonne Höhe", r => Number(r.SunAltDeg, 2)),
-            Column("Mond Az", r => Number(r.MoonAzDeg, 2)),
-            Column("Mond Höhe", r => Number(r.MoonAltDeg, 2)),
-            Column("Objekt Az", r => Number(r.ObjectAzDeg, 2)),
-            Column("Objekt Höhe", r => Number(r.ObjectAltDeg, 2)),
-            Column("Hinweis", r => r.Note)
+            new[] { "Objekt", "ObjectId" }, new[] { "Klasse", "ObjectClass" }, new[] { "UTC", "Utc" }, new[] { "RA", "RaText" },
+            new[] { "DEC", "DecText" }, new[] { "Mag", "Mag" }, new[] { "Obs", "Obs" }, new[] { "Station", "Station" },
+            new[] { "Sonne RA h", "SunRa" }, new[] { "Sonne DEC", "SunDec" }, new[] { "Mond RA h", "MoonRa" }, new[] { "Mond DEC", "MoonDec" },
+            new[] { "Elong. Sonne", "SunElong" }, new[] { "Elong. Opp.", "OppElong" }, new[] { "Elong. Mond", "MoonElong" },
+            new[] { "Mond %", "MoonIllum" }, new[] { "Sonne Az", "SunAz" }, new[] { "Sonne Höhe", "SunAlt" }, new[] { "Mond Az", "MoonAz" },
+            new[] { "Mond Höhe", "MoonAlt" }, new[] { "Objekt Az", "ObjAz" }, new[] { "Objekt Höhe", "ObjAlt" }, new[] { "Hinweis", "Note" }
         };
 
         public static string ToHtml(List<ObservationRecord> records, string period, string obsCodesStatus, AnalysisSettings settings,
@@ -84,21 +71,16 @@ namespace MpcObsFilmStudio
             }
 
             sb.Append("<h2>Beobachtungen</h2>\n<table>\n<tr>");
-            foreach (var column in Columns) sb.Append("<th>").Append(Encode(column.Key)).Append("</th>");
+            foreach (string[] column in Columns) sb.Append("<th>").Append(Encode(column[0])).Append("</th>");
             sb.Append("</tr>\n");
             foreach (var r in records)
             {
                 sb.Append("<tr>");
-                foreach (var column in Columns) sb.Append("<td>").Append(Encode(column.Value(r))).Append("</td>");
+                foreach (string[] column in Columns) sb.Append("<td>").Append(Encode(MainForm.GridValue(r, column[1]))).Append("</td>");
                 sb.Append("</tr>\n");
             }
             sb.Append("</table>\n</body></html>\n");
             return sb.ToString();
-        }
-
-        private static KeyValuePair<string, Func<ObservationRecord, string>> Column(string header, Func<ObservationRecord, string> value)
-        {
-            return new KeyValuePair<string, Func<ObservationRecord, string>>(header, value);
         }
 
         private static void Row(StringBuilder sb, string label, string value)
@@ -120,34 +102,6 @@ namespace MpcObsFilmStudio
         private static string Encode(string text)
         {
             return WebUtility.HtmlEncode(text ?? "");
-        }
-
-        private static string Number(double? value, int decimals)
-        {
-            if (!value.HasValue || double.IsNaN(value.Value) || double.IsInfinity(value.Value)) return "";
-            return value.Value.ToString("0." + new string('0', decimals), CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>
-        /// "HH MM SS.SS" as in the table window; rounding to hundredths of a second first lets
-        /// 59.999 s carry into the minute and 24h wrap to 0h.
-        /// </summary>
-        private static string FormatRaHms(double? raDeg)
-        {
-            if (!raDeg.HasValue || double.IsNaN(raDeg.Value) || double.IsInfinity(raDeg.Value)) return "";
-            double degrees = (raDeg.Value % 360d + 360d) % 360d;
-            long hundredths = (long)Math.Round(degrees / 15d * 360000d) % 8640000L;
-            return string.Format(CultureInfo.InvariantCulture, "{0:00} {1:00} {2:00.00}", hundredths / 360000L, hundredths / 6000L % 60L, hundredths % 6000L / 100d);
-        }
-
-        /// <summary>
-        /// "+DD MM SS.S" with the sign always written, as in OBS80.
-        /// </summary>
-        private static string FormatDecDms(double? decDeg)
-        {
-            if (!decDeg.HasValue || double.IsNaN(decDeg.Value) || double.IsInfinity(decDeg.Value)) return "";
-            long tenths = (long)Math.Round(Math.Abs(decDeg.Value) * 36000d);
-            return string.Format(CultureInfo.InvariantCulture, "{0}{1:00} {2:00} {3:00.0}", decDeg.Value < 0 ? "-" : "+", tenths / 36000L, tenths / 600L % 60L, tenths % 600L / 10d);
         }
     }
 }

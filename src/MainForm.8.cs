@@ -520,7 +520,7 @@ namespace MpcObsFilmStudio
         /// Display text per column. Angles shown in hours use the same /15 conversion as the sort
         /// keys, so sorting and display agree.
         /// </summary>
-        private static string GridValue(ObservationRecord rec, string columnName)
+        internal static string GridValue(ObservationRecord rec, string columnName)
         {
             switch (columnName)
             {
