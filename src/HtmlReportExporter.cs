@@ -51,7 +51,7 @@ namespace MpcObsFilmStudio
                 string swatch = settings == null || settings.UseObjectClassColors ? "<span class=\"swatch\" style=\"background:" + D3CelestialServer.HexColor(cls) + "\"></span>" : "";
                 sb.Append("<tr><th>").Append(swatch).Append(Encode("Klasse " + ObjectClassInfo.Label(cls))).Append("</th><td>").Append(count.ToString(CultureInfo.InvariantCulture)).Append("</td></tr>\n");
             }
-            if (settings != null) Row(sb, "Rechengenauigkeit", settings.AccuracyMode.ToString());
+            if (settings != null) Row(sb, "Rechengenauigkeit", settings.AccuracyMode == AstronomyAccuracyMode.Fast ? "schnell" : "präzise Näherung");
             sb.Append("</table>\n");
 
             Chart(sb, "Magnitude/Zeit", magnitudeSvg);
