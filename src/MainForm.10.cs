@@ -14,13 +14,23 @@ namespace MpcObsFilmStudio
 
         private void ShowSettings()
         {
+            ShowSettings(this);
+        }
+
+        /// <summary>
+        /// After OK the settings are taken over, saved and applied; the film wizard opens them
+        /// through this too (EditSettingsFromMovieWizard).
+        /// </summary>
+        private bool ShowSettings(IWin32Window owner)
+        {
             using (var dlg = new SettingsForm(appSettings))
             {
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                if (dlg.ShowDialog(owner) != DialogResult.OK || dlg.Settings == null) return false;
                 appSettings = dlg.Settings;
             }
             SaveSettingsIfKnown();
             ApplySettingsToWindows();
+            return true;
         }
 
         /// <summary>
