@@ -135,8 +135,9 @@ namespace MpcObsFilmStudio
                 OpenHelpFile(lang, false);
                 return;
             }
-            Match body = Regex.Match(File.ReadAllText(path), "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            ShowHtmlInfoWindow(lang == "en" ? "Help" : "Hilfe", body.Success ? body.Groups[1].Value : File.ReadAllText(path));
+            string html = File.ReadAllText(path);
+            Match body = Regex.Match(html, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            ShowHtmlInfoWindow(lang == "en" ? "Help" : "Hilfe", body.Success ? body.Groups[1].Value : html);
         }
 
         /// <summary>
