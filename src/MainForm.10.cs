@@ -14,13 +14,23 @@ namespace MpcObsFilmStudio
 
         private void ShowSettings()
         {
+            ShowSettings(this);
+        }
+
+        /// <summary>
+        /// After OK the settings are taken over, saved and applied; the film wizard opens them
+        /// through this too (EditSettingsFromMovieWizard).
+        /// </summary>
+        private bool ShowSettings(IWin32Window owner)
+        {
             using (var dlg = new SettingsForm(appSettings))
             {
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                if (dlg.ShowDialog(owner) != DialogResult.OK || dlg.Settings == null) return false;
                 appSettings = dlg.Settings;
             }
             SaveSettingsIfKnown();
             ApplySettingsToWindows();
+            return true;
         }
 
         /// <summary>
@@ -125,8 +135,9 @@ namespace MpcObsFilmStudio
                 OpenHelpFile(lang, false);
                 return;
             }
-            Match body = Regex.Match(File.ReadAllText(path), "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            ShowHtmlInfoWindow(lang == "en" ? "Help" : "Hilfe", body.Success ? body.Groups[1].Value : File.ReadAllText(path));
+            string html = File.ReadAllText(path);
+            Match body = Regex.Match(html, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            ShowHtmlInfoWindow(lang == "en" ? "Help" : "Hilfe", body.Success ? body.Groups[1].Value : html);
         }
 
         /// <summary>
