@@ -197,7 +197,7 @@ namespace MpcObsFilmStudio
                     EnsureD3CelestialServer();
                     // EnsureD3CelestialServer runs first so the server is started and holds the
                     // current records before the URL goes to the default browser.
-                    Process.Start(celestialServer.SkyUrl);
+                    NativeMethods.OpenWithShell(celestialServer.SkyUrl);
                 }
                 catch (Exception ex)
                 {
@@ -330,7 +330,7 @@ namespace MpcObsFilmStudio
                 try
                 {
                     EnsureD3CelestialServer();
-                    Process.Start(celestialServer.AladinUrl);
+                    NativeMethods.OpenWithShell(celestialServer.AladinUrl);
                 }
                 catch (Exception ex)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -443,8 +442,7 @@ namespace MpcObsFilmStudio
             }
             try
             {
-                // Mono on Linux cannot shell-execute a document ("Access denied"); xdg-open opens it there.
-                Process.Start(Path.DirectorySeparatorChar == '\\' ? new ProcessStartInfo(path) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false });
+                NativeMethods.OpenWithShell(path);
             }
             catch (Exception ex)
             {

@@ -154,7 +154,7 @@ namespace MpcObsFilmStudio
                 // Shell execute hands the file to whatever player is registered for its extension;
                 // failures such as a missing association surface as a warning instead of closing
                 // the dialog.
-                Process.Start(new ProcessStartInfo(item.Path) { UseShellExecute = true });
+                NativeMethods.OpenWithShell(item.Path);
             }
             catch (Exception ex)
             {

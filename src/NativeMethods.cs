@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 
 namespace MpcObsFilmStudio
@@ -51,6 +53,15 @@ namespace MpcObsFilmStudio
                 if (child.Left < 0 || child.Right > control.ClientSize.Width) return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Opens a file or URL with the program the desktop associates with it. Mono on Linux
+        /// cannot shell-execute a document ("Access denied"); xdg-open opens it there.
+        /// </summary>
+        public static void OpenWithShell(string target)
+        {
+            Process.Start(Path.DirectorySeparatorChar == '\\' ? new ProcessStartInfo(target) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", WamoApiRunner.QuoteArg(target)) { UseShellExecute = false });
         }
     }
 }

@@ -160,7 +160,7 @@ namespace MpcObsFilmStudio
                             {
                                 // Opens the file with its associated program. A failure here is
                                 // only logged, so a finished report is never reported as failed.
-                                try { System.Diagnostics.Process.Start(reportPath); }
+                                try { NativeMethods.OpenWithShell(reportPath); }
                                 catch (Exception openEx) { RuntimeLog.Error("HTML-Report konnte nicht geöffnet werden", openEx); }
                             }
                         }));
