@@ -210,7 +210,7 @@ namespace MpcObsFilmStudio
             tips.SetToolTip(keepPngBox, "Wenn aktiv, fragt das Programm nach einem Ordner und bewahrt die erzeugten PNG-Zwischenbilder auf.");
             tips.SetToolTip(keepConfiguredFpsBox, "Wenn aktiv, bleibt die eingestellte fps-Rate fest. Falls zu viele Nächte vorhanden sind, wird der Film länger statt schneller.");
             tips.SetToolTip(quickTestBox, "Schneller Probelauf: 320x200 und kurze Dauer. Musik bleibt aktiv, wenn sie in den Einstellungen aktiviert ist.");
-            tips.SetToolTip(settingsButton, "öffnet die Programmeinstellungen direkt aus der Filmerstellung. ?nderungen werden gespeichert und für diesen Film übernommen.");
+            tips.SetToolTip(settingsButton, "öffnet die Programmeinstellungen direkt aus der Filmerstellung. Änderungen werden gespeichert und für diesen Film übernommen.");
             tips.SetToolTip(ok, "Film-Assistent mit diesen Optionen fortsetzen.");
             tips.SetToolTip(cancel, "Film-Assistent abbrechen.");
             tips.SetToolTip(header, "Film erstellen: Grafik auswählen, danach Ziel und Ausgabeformat festlegen.");

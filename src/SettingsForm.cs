@@ -696,7 +696,7 @@ namespace MpcObsFilmStudio
             settingsToolTip.SetToolTip(largeFileObservationLimitBox, "Ab dieser Zahl optischer OBS80-Beobachtungen fragt das Programm, ob es vor der Astroanalyse auf die mittlere Beobachtung je Objekt und lokaler Beobachtungsnacht reduzieren soll. Standard: 200000.");
             settingsToolTip.SetToolTip(objectClassListLimitBox, "Maximal angezeigte unterschiedliche Bezeichnungen je Objektklasse. Standard: 20000.");
             settingsToolTip.SetToolTip(okButton, "Einstellungen übernehmen und Grafiken neu zeichnen.");
-            settingsToolTip.SetToolTip(cancelButton, "Dialog schließen, ohne ?nderungen zu übernehmen.");
+            settingsToolTip.SetToolTip(cancelButton, "Dialog schließen, ohne Änderungen zu übernehmen.");
 
             // Gives every label a generic tooltip taken from its own text. It must run after all
             // labels are in Controls, because labels added later get no tooltip. Only direct
