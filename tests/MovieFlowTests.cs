@@ -188,6 +188,46 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void FilmJobRunsFromTheAnalysedRecordsToTheHtmlFilmAndItsManifest()
+        {
+            // The film flow without its dialogs: records, nights, selections, plan, frames, player, manifest.
+            string dir = TempDir();
+            try
+            {
+                string secondNight = CoreJobTests.LineG96.Replace("2024 03 10.25000", "2024 03 12.25000");
+                List<ObservationRecord> analysed = Obs80AnalysisEngine.Analyze(new[] { CoreJobTests.LineG96, secondNight }, new AnalysisSettings(), null).Records;
+                using (var form = new MainForm())
+                {
+                    SetField(form, "converted", analysed);
+                    SetField(form, "currentInputFileName", "zwei_naechte.txt");
+                    var settings = new AnalysisSettings { MovieResolution = "320x200", MovieFps = 5, MovieLengthSeconds = 12, MovieIntro = false, MovieOutro = false };
+                    var records = (List<ObservationRecord>)Call(form, "GetG96MovieRecords");
+                    int nights = (int)Call(typeof(MainForm), "CountMovieNights", records, settings);
+                    Assert.Equal(2, nights);
+                    var options = new MovieCreationOptions
+                    {
+                        Selections = ((List<MovieChartSelection>)Call(typeof(MainForm), "BuildAvailableMovieSelections", false)).Where(x => x.Kind == MovieChartKind.SkyMap || x.Kind == MovieChartKind.AltAz).ToList(),
+                        CreateMp4 = false
+                    };
+                    MovieRenderPlan plan = MovieRenderPlan.Create(settings, nights, options.Selections.Count, true);
+                    RaDecMovieFrameExportResult export = RaDecMovieFrameExporter.ExportFrames(records, settings, dir, "zwei_naechte.txt", "", null, options.EffectiveSelections(), true, new List<WamoDeltaRecord>(), new Dictionary<MovieChartKind, MovieChartViewState>());
+                    Assert.Equal(plan.TotalFrames, Directory.GetFiles(dir, "frame_*.png").Length);
+                    string html = Path.Combine(dir, "film.html");
+                    Call(typeof(MainForm), "WriteHtmlMoviePlayer", html, export.FrameCount, export.Fps, "zwei_naechte.txt");
+                    Call(form, "WriteMovieManifest", Path.ChangeExtension(html, ".txt"), records.Count, plan, options, "", html, dir);
+                    Assert.Contains("fps=" + plan.Fps + ";", File.ReadAllText(html, Encoding.UTF8));
+                    string manifest = File.ReadAllText(Path.ChangeExtension(html, ".txt"), Encoding.UTF8);
+                    Assert.Contains("Grafiken: RA/DEC-Sternkarte, Azimut/Höhe", manifest);
+                    Assert.Contains("Frames: " + plan.TotalFrames, manifest);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void HtmlPlayerAndManifestDescribeTheExport()
         {
             string dir = TempDir();
