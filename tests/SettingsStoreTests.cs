@@ -26,5 +26,18 @@ namespace MpcObsFilmStudio.Tests
             }
             finally { File.Delete(path); }
         }
+
+        [Fact]
+        public void NeocpProbeSwitchIsRememberedPerUserAndOffMeansNoCheck()
+        {
+            string state = Path.Combine(TestEnvironment.DataHome, "MpcObsFilmStudio");
+            EmbeddedNeocpProbe.SetEnabled(false);
+            Assert.False(EmbeddedNeocpProbe.Enabled);
+            Assert.True(File.Exists(Path.Combine(state, "neocp_probe_enabled.txt")));
+            EmbeddedNeocpProbe.Trigger();
+            Assert.False(File.Exists(Path.Combine(state, "neocp_probe_last_utc.txt")));
+            EmbeddedNeocpProbe.SetEnabled(true);
+            Assert.True(EmbeddedNeocpProbe.Enabled);
+        }
     }
 }
