@@ -156,10 +156,12 @@ namespace MpcObsFilmStudio {
             pauseButton.Click += (s, e) => PauseAnimation();
             stopButton.Click += (s, e) => StopAnimation();
             saveButton.Click += (s, e) => RaiseSaveRequested();
+            loading = true;
             SelectValue(xBox, "ra_h");
             SelectValue(yBox, "dec_deg");
             SelectValue(zBox, "sun_elon");
             SelectValue(uBox, "utc");
+            loading = false;
             animationTimer = new Timer { Interval = 80 };
             animationTimer.Tick += (s, e) => {
                 // The timer only moves the slider and repaints while the animation is driven by

@@ -123,9 +123,11 @@ namespace MpcObsFilmStudio
             refreshButton.Click += delegate { cachedPointKey = ""; cachedPoints = null; plot.Invalidate(true); };
             rememberButton.Click += delegate { SaveLast("3D"); };
             saveButton.Click += delegate { RaiseSaveRequested(); };
+            loading = true;
             SelectValue(xBox, "ra_h");
             SelectValue(yBox, "dec_deg");
             SelectValue(zBox, "obj_alt");
+            loading = false;
             UpdateButtonBackColors();
         }
 

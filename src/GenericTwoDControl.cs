@@ -94,8 +94,10 @@ namespace MpcObsFilmStudio
             rememberButton.Click += delegate { SaveLast("2D"); };
             saveButton.Click += delegate { RaiseSaveRequested(); };
 
+            loading = true;
             SelectValue(xBox, "moon_alt");
             SelectValue(yBox, "sun_alt");
+            loading = false;
             UpdateButtonBackColors();
         }
 

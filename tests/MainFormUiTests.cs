@@ -178,6 +178,34 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void LastFreeChartSelectionsSurviveTheStart()
+        {
+            string flag = Path.Combine(ProjectPaths.Root, "cache", "generic_start_defaults_20260705_023.flag");
+            Directory.CreateDirectory(Path.GetDirectoryName(flag));
+            File.WriteAllText(flag, "test");
+            var last = new[]
+            {
+                new GenericChartPreset { Name = "a", Kind = "2D", XId = "ra_h", YId = "mag", LogY = true, ClassMask = ObservationObjectClassMask.Comet, PointSizePercent = 120, FontPermille = 30 },
+                new GenericChartPreset { Name = "b", Kind = "3D", XId = "sun_elon", YId = "moon_elon", ZId = "mag", PointSizePercent = 120, FontPermille = 30 },
+                new GenericChartPreset { Name = "c", Kind = "4D", XId = "mag", YId = "obj_alt", ZId = "moon_alt", UId = "moon_illum", LogX = true, PointSizePercent = 120, FontPermille = 30 }
+            };
+            foreach (GenericChartPreset preset in last) GenericChartPresetStore.SaveLast(preset.Kind, preset);
+            // The charts select their defaults when created; that must not overwrite the stored
+            // selections that the start then applies.
+            using (var form = new MainForm())
+            {
+                foreach (GenericChartPreset preset in last)
+                {
+                    string chart = preset.Kind == "2D" ? "genericTwoDChart" : preset.Kind == "3D" ? "genericThreeDChart" : "genericFourDChart";
+                    GenericChartPreset shown = Field<GenericChartControlBase>(form, chart).CurrentPreset();
+                    GenericChartPreset stored = GenericChartPresetStore.LoadLast(preset.Kind);
+                    foreach (GenericChartPreset p in new[] { shown, stored })
+                        Assert.Equal(preset.XId + preset.YId + preset.ZId + preset.UId + preset.LogX + preset.LogY + preset.ClassMask, p.XId + p.YId + p.ZId + p.UId + p.LogX + p.LogY + p.ClassMask);
+                }
+            }
+        }
+
+        [Fact]
         public void HelpFilesExistAndNameEveryMenu()
         {
             using (var form = new MainForm())
