@@ -56,37 +56,37 @@ namespace MpcObsFilmStudio
                     // report records.
                     string html = HtmlReportExporter.ToHtml(reportRecords, ObservationPeriodText(converted), obsCodesStatus, appSettings,
                         options.ChartKinds.Contains(ReportChartKind.MagnitudeOverTime)
-                            ? (useCurrentCharts && magnitudeChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_magnitude")
                             ? magnitudeChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.MagnitudeOverTime, reportRecords, appSettings, new Size(1280, 720)))
                             : "",
                         options.ChartKinds.Contains(ReportChartKind.SkyMap)
-                            ? (useCurrentCharts && skyChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_sky")
                             ? skyChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.SkyMap, reportRecords, appSettings, new Size(1280, 820), SkyMapStyle.Photographic))
                             : "",
                         options.ChartKinds.Contains(ReportChartKind.Elongation)
-                            ? (useCurrentCharts && elongationChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_elongation")
                             ? elongationChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.Elongation, reportRecords, appSettings, new Size(1000, 720)))
                             : "",
                         options.ChartKinds.Contains(ReportChartKind.AltAz)
-                            ? (useCurrentCharts && altitudeChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_altaz")
                             ? altitudeChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.AltAz, reportRecords, appSettings, new Size(1000, 720)))
                             : "",
                         options.ChartKinds.Contains(ReportChartKind.OppositionOffset)
-                            ? (useCurrentCharts && oppositionChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_opposition")
                             ? oppositionChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.OppositionOffset, reportRecords, appSettings, new Size(1000, 720)))
                             : "",
                         options.ChartKinds.Contains(ReportChartKind.MoonOffset)
-                            ? (useCurrentCharts && moonOffsetChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_moon_offset")
                             ? moonOffsetChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.MoonOffset, reportRecords, appSettings, new Size(1000, 720)))
                             : "",
                         options.ChartKinds.Contains(ReportChartKind.DecAltitude)
-                            ? (useCurrentCharts && decAltitudeChart != null
+                            ? (useCurrentCharts && IsWindowOpenOnDesktop("chart_dec_altitude")
                             ? decAltitudeChart.ToSvg()
                             : RenderReportChartSvg(ChartKind.DecAltitude, reportRecords, appSettings, new Size(1000, 720)))
                             : "",

@@ -44,6 +44,8 @@ namespace MpcObsFilmStudio.Tests
             form.WindowState = FormWindowState.Normal;
             form.Bounds = new Rectangle(0, 0, 1200, 800);
             form.Show();
+            // The start's queued reload prompt runs now, while there is no last file to offer.
+            Application.DoEvents();
             return form;
         }
 
@@ -201,6 +203,36 @@ namespace MpcObsFilmStudio.Tests
                     GenericChartPreset stored = GenericChartPresetStore.LoadLast(preset.Kind);
                     foreach (GenericChartPreset p in new[] { shown, stored })
                         Assert.Equal(preset.XId + preset.YId + preset.ZId + preset.UId + preset.LogX + preset.LogY + preset.ClassMask, p.XId + p.YId + p.ZId + p.UId + p.LogX + p.LogY + p.ClassMask);
+                }
+            }
+        }
+
+        [Fact]
+        public void ReportWithTheCurrentChartStateRendersTheClosedChartsFromTheRecords()
+        {
+            string input = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
+            string report = Path.ChangeExtension(input, ".html");
+            File.WriteAllLines(input, new[] { CoreJobTests.LineG96, CoreJobTests.LineG96.Replace("10.25000", "12.25000") });
+            using (MainForm form = ShownMainForm())
+            {
+                try
+                {
+                    // The default layout: Oppositionspunkt, Mondposition and Höhe/DEC stay closed.
+                    typeof(MainForm).GetField("startupWindowStates", Any).SetValue(form, new Dictionary<string, WindowConfigurationState>());
+                    Call(form, "ApplyStartupWindowLayout");
+                    Call(form, "LoadInputFile", input, true);
+                    using (new DialogDriver(wizard => DialogDriver.Click(wizard, "Weiter"), save => DialogDriver.SaveAs(save, report)))
+                        Call(form, "SaveHtmlReport");
+                    string html = File.ReadAllText(report);
+                    foreach (string title in new[] { "Oppositionspunkt", "Mondposition", "Höhe/DEC", "RA/DEC-Sternkarte" }) Assert.Contains(title, html);
+                    Assert.DoesNotContain("Keine auswertbaren Punkte", html);
+                    string shownSky = Field<ScatterChartControl>(form, "skyChart").ToSvg();
+                    Assert.Contains(shownSky.Substring(shownSky.IndexOf("<svg", StringComparison.Ordinal)), html);
+                }
+                finally
+                {
+                    File.Delete(input);
+                    File.Delete(report);
                 }
             }
         }
