@@ -184,10 +184,10 @@ namespace MpcObsFilmStudio
             var diskHint = new Label { Left = 16, Top = 584, Width = 610, Height = 54, Text = "Danach fragt das Programm nach Ziel-Datei bzw. Ziel-Ordner und prüft vor dem Export den freien Speicherplatz." };
             Controls.Add(diskHint);
 
-            var ok = new Button { Text = "Weiter", Left = 466, Top = 704, Width = 80, Height = 27, DialogResult = DialogResult.OK, FlatStyle = FlatStyle.System };
+            var ok = new Button { Text = "Weiter", Left = 466, Top = 704, Width = 80, Height = 27, FlatStyle = FlatStyle.System };
             var cancel = new Button { Text = "Abbrechen", Left = 554, Top = 704, Width = 86, Height = 27, DialogResult = DialogResult.Cancel, FlatStyle = FlatStyle.System };
-            // SaveOptions runs in the Click handler before the form closes through the button's
-            // DialogResult. That order lets it cancel the close.
+            // The button carries no DialogResult: under Mono that would close the form before the
+            // Click handler runs. SaveOptions closes it with OK once the choice is valid.
             ok.Click += delegate { SaveOptions(); };
             Controls.Add(ok); Controls.Add(cancel);
             AcceptButton = ok; CancelButton = cancel;
@@ -347,8 +347,6 @@ namespace MpcObsFilmStudio
             if (selected.Count == 0)
             {
                 MessageBox.Show(this, "Bitte mindestens eine Grafik auswählen.", "Film erstellen", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                // Resetting DialogResult to None keeps the dialog open, because the OK button
-                // would otherwise close it with OK.
                 DialogResult = DialogResult.None;
                 return;
             }
@@ -371,6 +369,7 @@ namespace MpcObsFilmStudio
                 KeepConfiguredFps = keepConfiguredFpsBox.Checked,
                 QuickTest = quickTestBox.Checked
             };
+            DialogResult = DialogResult.OK;
         }
     }
 }

@@ -121,7 +121,7 @@ namespace MpcObsFilmStudio {
             tips.SetToolTip(currentStateBox, "Wenn aktiv, übernimmt der Bericht Zoom, Slider, Filter und aktuell sichtbare Grafikzustände. Wenn aus, wird der Basiszustand benutzt.");
             var hint = new System.Windows.Forms.Label { Left = 18, Top = 198, Width = 560, Height = 48, Text = "Die Auswahl wird in der Einstellungsdatei gemerkt und beim nächsten HTML-Bericht wieder vorgeschlagen." };
             Controls.Add(hint);
-            var ok = new Button { Text = "Weiter", Left = 430, Top = 288, Width = 78, Height = 27, DialogResult = DialogResult.OK, FlatStyle = FlatStyle.System };
+            var ok = new Button { Text = "Weiter", Left = 430, Top = 288, Width = 78, Height = 27, FlatStyle = FlatStyle.System };
             var cancel = new Button { Text = "Abbrechen", Left = 516, Top = 288, Width = 84, Height = 27, DialogResult = DialogResult.Cancel, FlatStyle = FlatStyle.System };
             ok.Click += delegate { SaveOptions(); };
             Controls.Add(ok); Controls.Add(cancel); AcceptButton = ok; CancelButton = cancel; tips.SetToolTip(ok, "Bericht mit dieser Grafikauswahl fortsetzen."); tips.SetToolTip(cancel, "Berichterstellung abbrechen.");
@@ -139,15 +139,17 @@ namespace MpcObsFilmStudio {
             return result;
         }
         /// <summary>
-        /// Runs from the OK button's Click handler, before the dialog closes. Setting DialogResult
-        /// to None on an empty selection keeps the dialog open, so Options stays null until at
-        /// least one chart is checked.
+        /// Runs from the OK button's Click handler. The button carries no DialogResult of its own
+        /// (under Mono that closes the dialog before this handler runs); the dialog closes with OK
+        /// only here, so on an empty selection it stays open and Options stays null until at least
+        /// one chart is checked.
         /// </summary>
         private void SaveOptions() {
             // Takes the kinds in the order the dictionary enumerates them.
             var selected = boxes.Where(x => x.Value.Checked).Select(x => x.Key).ToList();
             if (selected.Count == 0) { MessageBox.Show(this, "Bitte mindestens eine Grafik auswählen.", "HTML-Bericht", MessageBoxButtons.OK, MessageBoxIcon.Information); DialogResult = DialogResult.None; return; }
             Options = new ReportCreationOptions { ChartKinds = selected, UseCurrentChartState = currentStateBox.Checked };
+            DialogResult = DialogResult.OK;
         }
     }
 }

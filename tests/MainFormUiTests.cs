@@ -238,6 +238,32 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void WizardsStayOpenAfterTheHintUntilTheChoiceIsValid()
+        {
+            Action<Form, string, bool> tick = (form, text, value) => form.Controls.OfType<CheckBox>().First(b => b.Text == text).Checked = value;
+            using (var report = new ReportWizardForm(new AnalysisSettings()))
+            using (var driver = new DialogDriver(
+                wizard => { foreach (CheckBox box in wizard.Controls.OfType<CheckBox>()) box.Checked = false; DialogDriver.Click(wizard, "Weiter"); },
+                hint => DialogDriver.Click(hint, "OK"),
+                wizard => { tick(wizard, "Elongation", true); DialogDriver.Click(wizard, "Weiter"); }))
+            {
+                Assert.Equal(DialogResult.OK, report.ShowDialog());
+                Assert.Equal(new[] { "ReportWizardForm", "MessageBoxForm", "ReportWizardForm" }, driver.Seen);
+                Assert.Equal(ReportChartKind.Elongation, Assert.Single(report.Options.ChartKinds));
+            }
+            using (var film = new MovieWizardForm("obs.txt", new AnalysisSettings(), new List<ObservationRecord>(), false, null, null, null, null, null))
+            using (var driver = new DialogDriver(
+                wizard => { tick(wizard, "MP4-Film erzeugen", false); tick(wizard, "PNG-Frames behalten", false); DialogDriver.Click(wizard, "Weiter"); },
+                hint => DialogDriver.Click(hint, "OK"),
+                wizard => { tick(wizard, "PNG-Frames behalten", true); DialogDriver.Click(wizard, "Weiter"); }))
+            {
+                Assert.Equal(DialogResult.OK, film.ShowDialog());
+                Assert.Equal(new[] { "MovieWizardForm", "MessageBoxForm", "MovieWizardForm" }, driver.Seen);
+                Assert.True(film.Options.KeepPngFrames && !film.Options.CreateMp4);
+            }
+        }
+
+        [Fact]
         public void HelpFilesExistAndNameEveryMenu()
         {
             using (var form = new MainForm())
