@@ -249,6 +249,8 @@ namespace MpcObsFilmStudio
 
         private void AnalysisGridColumnHeaderMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
+            // Mono raises CellMouseDown for data cells only, so a header's right click opens the column menu here.
+            if (e.Button == MouseButtons.Right) AnalysisGridCellMouseDown(sender, e);
             if (e.Button != MouseButtons.Left)
             {
                 return;

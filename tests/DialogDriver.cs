@@ -36,9 +36,14 @@ namespace MpcObsFilmStudio.Tests
             timer.Start();
         }
 
+        public static IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
         public static void Click(Form form, string text)
         {
-            form.Controls.OfType<Button>().First(b => b.Text == text).PerformClick();
+            All(form).OfType<Button>().First(b => b.Text == text).PerformClick();
         }
 
         /// <summary>Mono's own save dialog: the full path into the file name box, then "Save".</summary>

@@ -264,6 +264,53 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void HeaderRightClickOpensTheColumnMenuAndALeftClickSorts()
+        {
+            string input = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(input, new[] { CoreJobTests.LineG96.Replace("10.25000", "12.25000"), CoreJobTests.LineG96 });
+            using (MainForm form = ShownMainForm())
+            {
+                try
+                {
+                    Call(form, "ActivateWindow", "table");
+                    Call(form, "LoadInputFile", input, true);
+                    var grid = Field<DataGridView>(form, "analysisGrid");
+                    Action<MouseButtons, int> click = (button, column) =>
+                    {
+                        Rectangle header = grid.GetCellDisplayRectangle(column, -1, true);
+                        var args = new MouseEventArgs(button, 1, header.X + header.Width / 2, header.Y + header.Height / 2, 0);
+                        foreach (string name in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
+                            typeof(DataGridView).GetMethod(name, Any).Invoke(grid, new object[] { args });
+                    };
+                    click(MouseButtons.Right, 1);
+                    var menu = Field<ContextMenuStrip>(form, "analysisGridColumnMenu");
+                    Assert.True(menu.Visible);
+                    using (new DialogDriver(chooser =>
+                    {
+                        var list = chooser.Controls.OfType<CheckedListBox>().Single();
+                        for (int i = 1; i < list.Items.Count; i++) list.SetItemChecked(i, false);
+                        DialogDriver.Click(chooser, "OK");
+                    }))
+                    {
+                        menu.Items.Cast<ToolStripItem>().Single(x => x.Text == "Spalten auswählen...").PerformClick();
+                        Application.DoEvents();
+                    }
+                    Assert.Single(grid.Columns.Cast<DataGridViewColumn>(), c => c.Visible);
+
+                    click(MouseButtons.Right, grid.Columns.Cast<DataGridViewColumn>().First(c => c.Visible).Index);
+                    Assert.True(menu.Visible);
+                    menu.Items.Cast<ToolStripItem>().Single(x => x.Text == "Alle Spalten einblenden").PerformClick();
+                    Assert.All(grid.Columns.Cast<DataGridViewColumn>(), c => Assert.True(c.Visible));
+
+                    menu.Close();
+                    click(MouseButtons.Left, grid.Columns["DecText"].Index);
+                    Assert.Equal(SortOrder.Ascending, grid.Columns["DecText"].HeaderCell.SortGlyphDirection);
+                }
+                finally { File.Delete(input); }
+            }
+        }
+
+        [Fact]
         public void HelpFilesExistAndNameEveryMenu()
         {
             using (var form = new MainForm())
