@@ -186,6 +186,9 @@ internal sealed partial class MainForm : Form
             // Explorer-Taskleiste minimiert werden. Deshalb versteckt
             // innerhalb der Anwendung eigene Buttons.
             form.WindowState = FormWindowState.Normal;
+            // Mono keeps the icon bounds of a form set from Minimized to Normal; the saved layout
+            // holds its place from before.
+            Rectangle? saved = WindowLayoutStore.Load(key); if (saved.HasValue) form.Bounds = saved.Value;
             form.Hide();
         }
         finally
@@ -377,9 +380,9 @@ internal sealed partial class MainForm : Form
     private void SaveWindowConfiguration()
     {
         var recent = WindowConfigurationStore.Recent();
-        // The first remembered path that still exists is overwritten. If none exists, the user is
-        // asked for a file instead.
-        string path = recent.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x) && File.Exists(x));
+        // The first remembered path that still exists, other than Ansicht-Standard, is overwritten.
+        // If none exists, the user is asked for a file instead.
+        string path = recent.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x) && File.Exists(x) && !IsStandardWindowConfiguration(x));
         if (string.IsNullOrWhiteSpace(path))
         {
             SaveWindowConfigurationAs();

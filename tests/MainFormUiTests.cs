@@ -311,6 +311,41 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void MinimizedWindowComesBackInPlaceAndSaveWritesTheFileChosenLast()
+        {
+            string standard = WindowConfigurationStore.StandardPath();
+            string chosen = Path.Combine(WindowConfigurationStore.ConfigurationDirectory(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".winlayout");
+            File.Delete(standard);
+            File.Delete(Path.Combine(WindowConfigurationStore.ConfigurationDirectory(), "recent_window_configs.txt"));
+            using (MainForm form = ShownMainForm())
+            {
+                try
+                {
+                    var table = Field<Dictionary<string, Form>>(form, "mdiWindows")["table"];
+                    Call(form, "ActivateWindow", "table");
+                    var place = new Rectangle(40, 30, 500, 300);
+                    table.Bounds = place;
+                    WindowLayoutStore.Save("table", place);
+                    table.WindowState = FormWindowState.Minimized;
+                    Application.DoEvents();
+                    Assert.False(table.Visible);
+                    Field<Dictionary<string, Button>>(form, "minimizedWindowButtons")["table"].PerformClick();
+                    Assert.True(table.Visible);
+                    Assert.Equal(place, table.Bounds);
+
+                    using (new DialogDriver(save => DialogDriver.SaveAs(save, chosen)))
+                        Call(form, "SaveWindowConfigurationAs");
+                    string standardText = File.ReadAllText(standard);
+                    table.Bounds = new Rectangle(60, 50, 420, 260);
+                    Call(form, "SaveWindowConfiguration");
+                    Assert.Equal(table.Bounds, WindowConfigurationStore.Load(chosen)["table"].Bounds);
+                    Assert.Equal(standardText, File.ReadAllText(standard));
+                }
+                finally { File.Delete(chosen); }
+            }
+        }
+
+        [Fact]
         public void HelpFilesExistAndNameEveryMenu()
         {
             using (var form = new MainForm())
