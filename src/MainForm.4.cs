@@ -400,7 +400,8 @@ namespace MpcObsFilmStudio
                 EnsureD3CelestialServer();
                 // Same cache-busting query as the sky map reload.
                 string url = celestialServer.AladinUrl + "?t=" + DateTime.UtcNow.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                if (aladinWebView != null)
+                // After a failed WebView2 start the fallback browser lies over the control and takes the page.
+                if (aladinWebView != null && aladinFallbackBrowser == null)
                 {
                     // Before WebView2 has initialized, CoreWebView2 is null; setting Source lets
                     // the control navigate once it is ready.

@@ -346,6 +346,29 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void AladinFallbackPageFollowsTheDataWhenWebView2FailsToStart()
+        {
+            string input = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(input, new[] { CoreJobTests.LineG96, CoreJobTests.LineG96.Replace("10.25000", "12.25000") });
+            using (MainForm form = ShownMainForm())
+            {
+                try
+                {
+                    // The stand-in's failed start lays the fallback browser over the control; "Neu
+                    // laden" then fills that page (Mono's WebBrowser gives no text back to read).
+                    Call(form, "ShowAladinWindow");
+                    Application.DoEvents();
+                    Assert.NotNull(Field<WebBrowser>(form, "aladinFallbackBrowser"));
+                    Call(form, "LoadInputFile", input, true);
+                    DialogDriver.All(Field<Dictionary<string, Form>>(form, "mdiWindows")["aladin"]).OfType<ToolStrip>()
+                        .SelectMany(t => t.Items.Cast<ToolStripItem>()).Single(i => i.Text == "Neu laden").PerformClick();
+                    Assert.Equal("CDS Aladin Lite vorbereitet. WebView2 nicht verfügbar, bitte extern öffnen.", Field<ToolStripStatusLabel>(form, "statusText").Text);
+                }
+                finally { File.Delete(input); }
+            }
+        }
+
+        [Fact]
         public void HelpFilesExistAndNameEveryMenu()
         {
             using (var form = new MainForm())
