@@ -49,6 +49,14 @@ namespace MpcObsFilmStudio.Tests
             return form;
         }
 
+        /// <summary>An OBS80 file of one object seen at G96 on two nights, the later one first.</summary>
+        private static string TwoNightsFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(path, new[] { CoreJobTests.LineG96.Replace("10.25000", "12.25000"), CoreJobTests.LineG96 });
+            return path;
+        }
+
         private static List<Form> Children(MainForm form, int count)
         {
             var list = new List<Form>();
@@ -210,9 +218,8 @@ namespace MpcObsFilmStudio.Tests
         [Fact]
         public void ReportWithTheCurrentChartStateRendersTheClosedChartsFromTheRecords()
         {
-            string input = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
+            string input = TwoNightsFile();
             string report = Path.ChangeExtension(input, ".html");
-            File.WriteAllLines(input, new[] { CoreJobTests.LineG96, CoreJobTests.LineG96.Replace("10.25000", "12.25000") });
             using (MainForm form = ShownMainForm())
             {
                 try
@@ -266,8 +273,7 @@ namespace MpcObsFilmStudio.Tests
         [Fact]
         public void HeaderRightClickOpensTheColumnMenuAndALeftClickSorts()
         {
-            string input = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllLines(input, new[] { CoreJobTests.LineG96.Replace("10.25000", "12.25000"), CoreJobTests.LineG96 });
+            string input = TwoNightsFile();
             using (MainForm form = ShownMainForm())
             {
                 try
@@ -348,8 +354,7 @@ namespace MpcObsFilmStudio.Tests
         [Fact]
         public void AladinFallbackPageFollowsTheDataWhenWebView2FailsToStart()
         {
-            string input = Path.Combine(Path.GetTempPath(), "mofs_ui_" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllLines(input, new[] { CoreJobTests.LineG96, CoreJobTests.LineG96.Replace("10.25000", "12.25000") });
+            string input = TwoNightsFile();
             using (MainForm form = ShownMainForm())
             {
                 try
