@@ -347,7 +347,6 @@ namespace MpcObsFilmStudio
             if (selected.Count == 0)
             {
                 MessageBox.Show(this, "Bitte mindestens eine Grafik auswählen.", "Film erstellen", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                DialogResult = DialogResult.None;
                 return;
             }
             // At least one output (MP4 or kept PNG frames) is required, or the export would
@@ -355,7 +354,6 @@ namespace MpcObsFilmStudio
             if (!createMp4Box.Checked && !keepPngBox.Checked)
             {
                 MessageBox.Show(this, "Bitte MP4 erzeugen oder PNG-Frames behalten auswählen.", "Film erstellen", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                DialogResult = DialogResult.None;
                 return;
             }
             // ChartKinds lists only built-in kinds. Selections keeps every chosen chart, generic

@@ -147,7 +147,7 @@ namespace MpcObsFilmStudio {
         private void SaveOptions() {
             // Takes the kinds in the order the dictionary enumerates them.
             var selected = boxes.Where(x => x.Value.Checked).Select(x => x.Key).ToList();
-            if (selected.Count == 0) { MessageBox.Show(this, "Bitte mindestens eine Grafik auswählen.", "HTML-Bericht", MessageBoxButtons.OK, MessageBoxIcon.Information); DialogResult = DialogResult.None; return; }
+            if (selected.Count == 0) { MessageBox.Show(this, "Bitte mindestens eine Grafik auswählen.", "HTML-Bericht", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             Options = new ReportCreationOptions { ChartKinds = selected, UseCurrentChartState = currentStateBox.Checked };
             DialogResult = DialogResult.OK;
         }
