@@ -97,6 +97,9 @@ namespace MpcObsFilmStudio
             Controls.Add(etaLabel);
             Controls.Add(finishLabel);
             Controls.Add(cancelButton);
+            // The handle is made on the creating (UI) thread, so a worker's first BeginPhase or
+            // Advance is marshalled there even before the dialog was shown.
+            CreateHandle();
         }
 
         public void EnableCancellation(string warningText)
@@ -264,7 +267,8 @@ namespace MpcObsFilmStudio
         {
             if (span.TotalHours >= 1)
             {
-                return span.ToString("h\\:mm\\:ss", CultureInfo.InvariantCulture);
+                // Whole hours, so a day or more is not cut down to its hour field.
+                return ((int)span.TotalHours).ToString(CultureInfo.InvariantCulture) + span.ToString("\\:mm\\:ss", CultureInfo.InvariantCulture);
             }
             return span.ToString("m\\:ss", CultureInfo.InvariantCulture);
         }

@@ -88,6 +88,22 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void AnalysisProgressFromAWorkerBeforeTheDialogIsShownRunsOnTheUiThread()
+        {
+            using (var progress = new LoadProgressDialog())
+            {
+                var worker = System.Threading.Tasks.Task.Run(() => { progress.BeginPhase("Werteberechnung", 4); progress.Advance(1); });
+                DateTime end = DateTime.Now.AddSeconds(10);
+                while (!worker.IsCompleted && DateTime.Now < end) Application.DoEvents();
+                Application.DoEvents();
+                Assert.Equal(System.Threading.Tasks.TaskStatus.RanToCompletion, worker.Status);
+                // The window belongs to this (UI) thread and was shown there.
+                Assert.False(progress.InvokeRequired);
+                Assert.True(progress.Visible);
+            }
+        }
+
+        [Fact]
         public void AdesFileLoadedIntoInputBoxAndConverted()
         {
             string path = TempFile(".psv", new[]
