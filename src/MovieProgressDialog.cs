@@ -30,6 +30,7 @@ namespace MpcObsFilmStudio
         /// </summary>
         private int total = 1;
         private int encodeDurationSeconds = 1;
+        private string unitText = "Frames";
         private DateTime lastUiUpdate = DateTime.MinValue;
         private bool marquee;
 
@@ -105,6 +106,7 @@ namespace MpcObsFilmStudio
                 return;
             }
             marquee = false;
+            unitText = "Frames";
             total = Math.Max(1, totalItems);
             current = 0;
             stopwatch.Restart();
@@ -149,6 +151,7 @@ namespace MpcObsFilmStudio
             total = Math.Max(1, durationSeconds);
             current = 0;
             encodeDurationSeconds = total;
+            unitText = "Sekunden Film";
             stopwatch.Restart();
             progressBar.Style = ProgressBarStyle.Blocks;
             progressBar.Value = 0;
@@ -161,8 +164,9 @@ namespace MpcObsFilmStudio
             if (InvokeRequired)
             {
                 // Posted without waiting, so the cancel check uses the flag as it is now, not
-                // after the queued update.
-                BeginInvoke((MethodInvoker)delegate { UpdateEncodingSeconds(encodedSeconds); });
+                // after the queued update. The posted update only paints; the cancel is thrown
+                // here on the worker, not inside the UI thread's message loop.
+                BeginInvoke((MethodInvoker)delegate { try { UpdateEncodingSeconds(encodedSeconds); } catch (OperationCanceledException) { } });
                 if (CancelRequested)
                 {
                     throw new OperationCanceledException("Filmexport wurde vom Anwender abgebrochen.");
@@ -187,7 +191,7 @@ namespace MpcObsFilmStudio
         {
             if (InvokeRequired)
             {
-                BeginInvoke((MethodInvoker)delegate { Step(); });
+                BeginInvoke((MethodInvoker)delegate { try { Step(); } catch (OperationCanceledException) { } });
                 if (CancelRequested)
                 {
                     throw new OperationCanceledException("Filmexport wurde vom Anwender abgebrochen.");
@@ -210,7 +214,7 @@ namespace MpcObsFilmStudio
         {
             if (InvokeRequired)
             {
-                BeginInvoke((MethodInvoker)delegate { Pulse(); });
+                BeginInvoke((MethodInvoker)delegate { try { Pulse(); } catch (OperationCanceledException) { } });
                 if (CancelRequested)
                 {
                     throw new OperationCanceledException("Filmexport wurde vom Anwender abgebrochen.");
@@ -275,7 +279,7 @@ namespace MpcObsFilmStudio
             // Bar is scaled to 0..1000 for per-mille resolution, e.g. 37 of 120 frames gives 308.
             int value = Math.Max(0, Math.Min(1000, (int)Math.Round((current * 1000.0) / Math.Max(1, total))));
             progressBar.Value = value;
-            counterLabel.Text = string.Format(CultureInfo.InvariantCulture, "{0:n0} von {1:n0} Frames", current, total);
+            counterLabel.Text = string.Format(CultureInfo.InvariantCulture, "{0:n0} von {1:n0} {2}", current, total, unitText);
 
             if (current <= 0)
             {
@@ -299,8 +303,9 @@ namespace MpcObsFilmStudio
         {
             if (span.TotalHours >= 1.0)
             {
-                // Spans of one hour or more need the hour field; "m" alone would drop it.
-                return span.ToString("h\\:mm\\:ss", CultureInfo.InvariantCulture);
+                // Spans of one hour or more need the whole hours; "m" alone would drop them and
+                // "h" would drop the days.
+                return ((int)span.TotalHours).ToString(CultureInfo.InvariantCulture) + span.ToString("\\:mm\\:ss", CultureInfo.InvariantCulture);
             }
             return span.ToString("m\\:ss", CultureInfo.InvariantCulture);
         }
