@@ -374,11 +374,14 @@ namespace MpcObsFilmStudio
             }
             catch (OperationCanceledException)
             {
+                // The frames written so far are of no use; a staged render folder goes with them.
+                if (stageFramesLocally) DeleteMovieWorkFolderQuietly(renderWorkDir);
                 statusText.Text = "Filmerzeugung abgebrochen.";
                 RuntimeLog.Info("Filmerzeugung vom Anwender abgebrochen.");
             }
             catch (Exception ex)
             {
+                if (stageFramesLocally) DeleteMovieWorkFolderQuietly(renderWorkDir);
                 RuntimeLog.Error("Filmerzeugung fehlgeschlagen", ex);
                 MessageBox.Show(this, ex.Message, "Filmerzeugung fehlgeschlagen", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -560,8 +563,14 @@ namespace MpcObsFilmStudio
             }
             try
             {
+                // Only the film's own frames go; the folder itself only when nothing else is in
+                // it, since it may be a chosen folder that holds other files or the MP4.
+                foreach (string frame in Directory.GetFiles(frameDir, "frame_*.png")) File.Delete(frame);
+                // Without an MP4 the HTML player and its manifest are left without frames and go
+                // with them.
+                if (!hasMp4) { File.Delete(moviePath); File.Delete(Path.ChangeExtension(moviePath, ".txt")); }
                 string pngError;
-                if (!TryDeleteDirectoryWithRetries(frameDir, out pngError)) { throw new IOException(pngError); }
+                if (!Directory.EnumerateFileSystemEntries(frameDir).Any() && !TryDeleteDirectoryWithRetries(frameDir, out pngError)) { throw new IOException(pngError); }
                 RuntimeLog.Info("PNG-Zwischenbilder gelöscht: " + frameDir);
                 // Without an MP4 the deleted frames were the HTML movie's content, so the
                 // last-movie link is cleared.

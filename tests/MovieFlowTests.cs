@@ -228,6 +228,41 @@ namespace MpcObsFilmStudio.Tests
         }
 
         [Fact]
+        public void DeletingTheFramesKeepsTheOtherFilesOfTheChosenFolder()
+        {
+            string dir = TempDir();
+            string htmlDir = TempDir();
+            try
+            {
+                foreach (string d in new[] { dir, htmlDir })
+                    for (int i = 1; i <= 3; i++) File.WriteAllBytes(Path.Combine(d, "frame_" + i.ToString("000000") + ".png"), new byte[] { 1 });
+                string mp4 = Path.Combine(dir, "film.mp4");
+                string notes = Path.Combine(dir, "notizen.txt");
+                File.WriteAllBytes(mp4, new byte[] { 1 });
+                File.WriteAllText(notes, "eigene Datei");
+                using (var form = new MainForm())
+                {
+                    using (new DialogDriver(ask => DialogDriver.Click(ask, "Yes"), open => DialogDriver.Click(open, "No")))
+                        Call(form, "AskDeleteMovieFrames", dir, true, false, mp4);
+                    Assert.Empty(Directory.GetFiles(dir, "frame_*.png"));
+                    Assert.True(File.Exists(mp4) && File.Exists(notes));
+
+                    // An HTML film without MP4: frames, player and manifest go, and the folder they alone filled.
+                    string html = Path.Combine(htmlDir, "film.html");
+                    File.WriteAllText(html, "<html></html>");
+                    File.WriteAllText(Path.ChangeExtension(html, ".txt"), "Manifest");
+                    using (new DialogDriver(ask => DialogDriver.Click(ask, "Yes")))
+                        Call(form, "AskDeleteMovieFrames", htmlDir, false, true, html);
+                    Assert.False(Directory.Exists(htmlDir));
+                }
+            }
+            finally
+            {
+                foreach (string d in new[] { dir, htmlDir }) if (Directory.Exists(d)) Directory.Delete(d, true);
+            }
+        }
+
+        [Fact]
         public void HtmlPlayerAndManifestDescribeTheExport()
         {
             string dir = TempDir();
