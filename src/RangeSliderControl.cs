@@ -306,7 +306,8 @@ namespace MpcObsFilmStudio
 
         /// <summary>
         /// A thumb counts as hit within 9 px along the rail and 14 px across it. When both are in
-        /// reach, the closer one wins, and thumbs on the same pixel always give the lower one.
+        /// reach, the closer one wins, and thumbs on the same pixel give the lower one, unless it
+        /// stands at Minimum, where only the upper one can widen the range again.
         /// </summary>
         private int HitTestThumb(Point point)
         {
@@ -319,7 +320,7 @@ namespace MpcObsFilmStudio
             if (Math.Abs(other - railPos) > 14) return 0;
             int dl = Math.Abs(pos - lx), du = Math.Abs(pos - ux);
             bool lowerHit = dl <= 9, upperHit = du <= 9;
-            if (lowerHit && upperHit) return (dl <= du) ? 1 : 2;
+            if (lowerHit && upperHit) return (dl < du || (dl == du && lowerValue > Minimum)) ? 1 : 2;
             if (lowerHit) return 1;
             if (upperHit) return 2;
             return 0;

@@ -137,6 +137,15 @@ namespace MpcObsFilmStudio.Tests
                 Assert.Equal(3, raised);
                 Assert.Equal(4, Points(chart.ToSvg()).Count);
             }
+
+            // Both slider thumbs pulled together at the minimum: a drag from there widens the range again.
+            using (var slider = new RangeSliderControl { Size = new Size(228, 40), Minimum = 0, Maximum = 1000, LowerValue = 0, UpperValue = 0 })
+            {
+                foreach (var step in new[] { Tuple.Create("OnMouseDown", 14), Tuple.Create("OnMouseMove", 114), Tuple.Create("OnMouseUp", 114) })
+                    typeof(RangeSliderControl).GetMethod(step.Item1, BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(slider, new object[] { new MouseEventArgs(MouseButtons.Left, 1, step.Item2, 30, 0) });
+                Assert.Equal(new[] { 0, 500 }, new[] { slider.LowerValue, slider.UpperValue });
+            }
         }
 
         [Fact]
