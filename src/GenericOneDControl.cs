@@ -77,7 +77,8 @@ namespace MpcObsFilmStudio
                 int max=logarithmicY?observedMax:NiceMax(observedMax);
                 for(int i=0;i<=5;i++) {
                     float y=plot.Bottom-plot.Height*i/5f; g.DrawLine(gridPen,plot.Left,y,plot.Right,y);
-                    string number=logarithmicY?Math.Pow(10,Math.Log10(Math.Max(1,max))*i/5).ToString("0",CultureInfo.InvariantCulture):(max*i/5d).ToString("0",CultureInfo.InvariantCulture);
+                    // A log label is the count whose log10(v+1) bar reaches this gridline, from 0 up to max.
+                    string number=logarithmicY?(Math.Pow(10,Math.Log10(max+1)*i/5)-1).ToString("0",CultureInfo.InvariantCulture):(max*i/5d).ToString("0",CultureInfo.InvariantCulture);
                     DrawRight(g,number,Font,textBrush,plot.Left-5,y-7f);
                 }
                 // The grid and axis are drawn before this check, so an empty data set still shows
