@@ -124,9 +124,7 @@ namespace MpcObsFilmStudio {
                 chart.SetRangeTrim(xRangeSlider.LowerValue, xRangeSlider.UpperValue, yRangeSlider.LowerValue, yRangeSlider.UpperValue);
                 chart.SetPointSizePercent(pointSlider.Value);
                 chart.SetGuiScale(fontSlider.Value, appSettings == null ? 1 : appSettings.MovieBasePointPermille);
-                // appSettings is dereferenced here without a null check, unlike the neighbouring
-                // lines, so this handler relies on it being set.
-                chart.SetObjectClassColors(appSettings.UseObjectClassColors && !monoButton.Checked);
+                chart.SetObjectClassColors((appSettings == null || appSettings.UseObjectClassColors) && !monoButton.Checked);
                 chart.SetPointDensityMode(appSettings != null && appSettings.UsePointDensityMode, appSettings == null ? 10000 : appSettings.PointDensityThreshold);
                 // Charts without a sky background slider pass 100, so they save and apply full
                 // opacity.
@@ -203,7 +201,7 @@ namespace MpcObsFilmStudio {
             // trim is not set, so the chart keeps its own starting trim.
             chart.SetPointSizePercent(pointSlider.Value);
             chart.SetGuiScale(fontSlider.Value, appSettings == null ? 1 : appSettings.MovieBasePointPermille);
-            chart.SetObjectClassColors(appSettings.UseObjectClassColors && !monoButton.Checked);
+            chart.SetObjectClassColors((appSettings == null || appSettings.UseObjectClassColors) && !monoButton.Checked);
             chart.SetPointDensityMode(appSettings != null && appSettings.UsePointDensityMode, appSettings == null ? 10000 : appSettings.PointDensityThreshold);
             chart.SetTimeBuildDurationSeconds(timeDurationSlider.Value);
             // Only the sky map gets an explicit opacity at startup. Other charts keep whatever the
@@ -307,7 +305,7 @@ namespace MpcObsFilmStudio {
                 chart.SetRangeTrim(xRangeSlider.LowerValue, xRangeSlider.UpperValue, yRangeSlider.LowerValue, yRangeSlider.UpperValue);
                 chart.SetPointSizePercent(pointSlider.Value);
                 chart.SetGuiScale(fontSlider.Value, appSettings == null ? 1 : appSettings.MovieBasePointPermille);
-                chart.SetObjectClassColors(appSettings.UseObjectClassColors && !monoButton.Checked);
+                chart.SetObjectClassColors((appSettings == null || appSettings.UseObjectClassColors) && !monoButton.Checked);
                 chart.SetLogarithmicY(logButton.Checked);
                 chart.SetPointDensityMode(appSettings != null && appSettings.UsePointDensityMode, appSettings == null ? 10000 : appSettings.PointDensityThreshold);
                 // TimeBuildDurationSeconds and SkyBackgroundPercent are not set here, so they are
@@ -350,7 +348,7 @@ namespace MpcObsFilmStudio {
             tools.Controls.Add(resetView);
             chart.SetPointSizePercent(pointSlider.Value);
             chart.SetGuiScale(fontSlider.Value, appSettings == null ? 1 : appSettings.MovieBasePointPermille);
-            chart.SetObjectClassColors(appSettings.UseObjectClassColors && !monoButton.Checked);
+            chart.SetObjectClassColors((appSettings == null || appSettings.UseObjectClassColors) && !monoButton.Checked);
             chart.SetLogarithmicY(logButton.Checked);
             chart.SetPointDensityMode(appSettings != null && appSettings.UsePointDensityMode, appSettings == null ? 10000 : appSettings.PointDensityThreshold);
             host.Controls.Add(new Panel { Dock = DockStyle.Fill }, 0, 0);
