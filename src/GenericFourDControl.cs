@@ -558,9 +558,9 @@ namespace MpcObsFilmStudio {
                     point.Radius = Math.Max(1, (float)((2.0 + p.NZ) * pointSlider.Value / 180.0));
                     projected.Add(point);
                 }
-                // Points are painted in ascending depth order, so points with greater depth are
-                // drawn last and end up on top.
-                foreach (var p in projected.OrderBy(p => p.Depth)) {
+                // Points are painted in descending depth order: greater depth is farther away
+                // (smaller scale), so nearer points are drawn last and end up on top.
+                foreach (var p in projected.OrderByDescending(p => p.Depth)) {
                     using (var brush = new SolidBrush(monoButton.Checked ? BlueForU(p.U, phase) : ColorForU(p.U, phase)))
                         g.FillEllipse(brush, p.X - p.Radius, p.Y - p.Radius, p.Radius * 2, p.Radius * 2);
                 }

@@ -460,9 +460,9 @@ namespace MpcObsFilmStudio
                     proj.Radius = Math.Max(1f, (float)(((2.2 + p.NZ) * pointSlider.Value / 180.0)));
                     projected.Add(proj);
                 }
-                // Drawn in ascending Depth, so points with a larger zz are painted over those with
-                // a smaller one.
-                foreach (GenericProjectedPoint p in projected.OrderBy(delegate(GenericProjectedPoint point) { return point.Depth; }))
+                // Drawn in descending Depth: a larger zz is farther away (smaller scale), so nearer
+                // points are painted over farther ones.
+                foreach (GenericProjectedPoint p in projected.OrderByDescending(delegate(GenericProjectedPoint point) { return point.Depth; }))
                 {
                     // Mono overrides the class colours, as does the setting that turns them off.
                     using (SolidBrush pointBrush = new SolidBrush(ClassColor(p.Record, !monoButton.Checked && (Settings == null || Settings.UseObjectClassColors))))
