@@ -367,8 +367,10 @@ namespace MpcObsFilmStudio
         {
             if (celestialServer == null)
             {
-                celestialServer = new D3CelestialServer();
-                celestialServer.Start();
+                // Kept only once started, so a failed start is tried again on the next call.
+                D3CelestialServer server = new D3CelestialServer();
+                server.Start();
+                celestialServer = server;
             }
             celestialServer.SetAladinSurvey(aladinSurvey);
             celestialServer.SetRecords(converted);
