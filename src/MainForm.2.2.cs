@@ -122,7 +122,8 @@ namespace MpcObsFilmStudio
             }
             // Setting WindowState and Bounds raises SizeChanged and Move. The flag keeps these
             // from being taken as a user minimize or from scheduling a layout save halfway
-            // through.
+            // through. A layout being applied keeps the flag raised afterwards.
+            bool applyingLayout = suppressMdiMinimizeHandling;
             suppressMdiMinimizeHandling = true;
             try
             {
@@ -134,7 +135,7 @@ namespace MpcObsFilmStudio
             }
             finally
             {
-                suppressMdiMinimizeHandling = false;
+                suppressMdiMinimizeHandling = applyingLayout;
             }
         }
 

@@ -37,6 +37,8 @@ internal sealed partial class MainForm : Form
         list.Columns.Add("Quelle", 85);
         list.Columns[2].TextAlign = HorizontalAlignment.Right;
         list.Font = new Font("Consolas", Math.Max(8f, Font.Size));
+        // The list does not dispose a font it is given, so it goes with the list.
+        list.Disposed += (_, __) => list.Font.Dispose();
         // The limit is never below 100, even when a smaller value is configured.
         var limit = Math.Max(100, appSettings?.ObjectClassListLimit ?? TextPreviewLineLimit);
         // Only the largest groups are kept: by observation count descending, ties broken by
@@ -177,8 +179,9 @@ internal sealed partial class MainForm : Form
         // The bounds are stored only while the window is visible and in Normal or Maximized state,
         // so a hidden or minimized size never replaces the saved layout.
         if (form.Visible && form.WindowState != FormWindowState.Minimized) SaveMdiWindowLayout(key, form);
-        // The flag is raised while WindowState and visibility change here and is always cleared in
-        // finally, even if Hide throws.
+        // The flag is raised while WindowState and visibility change here and is set back in
+        // finally, even if Hide throws; a layout being applied keeps it raised.
+        bool applyingLayout = suppressMdiMinimizeHandling;
         suppressMdiMinimizeHandling = true;
         try
         {
@@ -193,13 +196,14 @@ internal sealed partial class MainForm : Form
         }
         finally
         {
-            suppressMdiMinimizeHandling = false;
+            suppressMdiMinimizeHandling = applyingLayout;
         }
         // The hidden status is set only when data is loaded and no refresh is pending for this
         // window, so a pending-refresh status is not overwritten.
         if (converted != null && converted.Count > 0 && IsDataWindowKey(key) && !pendingWindowRefresh.Contains(key)) SetWindowDataStatus(key, WindowStatusHidden);
         AddMinimizedWindowButton(key);
-        SaveRuntimeWindowConfiguration();
+        // A half-applied layout is not saved.
+        if (!applyingLayout) SaveRuntimeWindowConfiguration();
         if (statusText != null) statusText.Text = "Fenster minimiert: " + WindowTitle(windowBaseTitles.ContainsKey(key) ? windowBaseTitles[key] : key);
     }
 
