@@ -31,6 +31,7 @@ namespace MpcObsFilmStudio {
         private CheckBox genericAllClassButton;
         private bool syncingGenericClassButtons;
         private readonly Dictionary<Control, Size> compactToolbarOriginalSizes = new Dictionary<Control, Size>();
+        private readonly Dictionary<Control, Font> scaledFonts = new Dictionary<Control, Font>();
 
         private readonly Dictionary<string, Dictionary<ObservationRecord, double>> numericValueCache =
             new Dictionary<string, Dictionary<ObservationRecord, double>>(StringComparer.Ordinal);
@@ -102,9 +103,14 @@ namespace MpcObsFilmStudio {
             // 6..16 points. For example, a height of 400 at 20 permille gives 400 * 20 / 1000 = 8
             // points.
             float size = Math.Max(6f, Math.Min(16f, Math.Max(160, Height) * FontPermille / 1000f));
-            Font = new Font("Segoe UI", size);
+            SetScaledFont(this, new Font("Segoe UI", size));
         }
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); UpdateScaledFont(); }
+        /// <summary>
+        /// A control does not dispose a font it is given, so the one set here before is disposed
+        /// once replaced; an inherited font is never set here and never disposed.
+        /// </summary>
+        private void SetScaledFont(Control control, Font font) { Font old; scaledFonts.TryGetValue(control, out old); control.Font = font; scaledFonts[control] = font; if (old != null) old.Dispose(); }
 
         protected static void DrawCentered(Graphics g, string text, Font font, Brush brush, float x, float y) { SizeF s = g.MeasureString(text ?? "", font); g.DrawString(text ?? "", font, brush, x - s.Width / 2f, y); }
         protected static void DrawRight(Graphics g, string text, Font font, Brush brush, float x, float y) { SizeF s = g.MeasureString(text ?? "", font); g.DrawString(text ?? "", font, brush, x - s.Width, y); }
@@ -279,14 +285,14 @@ namespace MpcObsFilmStudio {
             foreach (Control c in toolbar.Controls) {
                 if (!compactToolbarOriginalSizes.ContainsKey(c)) compactToolbarOriginalSizes[c] = c.Size;
                 Size original = compactToolbarOriginalSizes[c];
-                if (!compact) { c.Size = original; c.Font = new Font("Segoe UI", fontSize, c.Font.Style); continue; }
+                if (!compact) { c.Size = original; SetScaledFont(c, new Font("Segoe UI", fontSize, c.Font.Style)); continue; }
                 double factor = veryCompact ? 0.48 : 0.7;
                 if (c is ComboBox) c.Width = Math.Max(48, (int)(original.Width * factor));
                 else if (c is TrackBar) c.Width = Math.Max(38, (int)(original.Width * (veryCompact ? 0.44 : 0.62)));
                 else if (c is Button || c is CheckBox) c.Width = Math.Max(28, (int)(original.Width * (veryCompact ? 0.52 : 0.72)));
                 else c.Width = original.Width;
                 c.Height = original.Height;
-                c.Font = new Font("Segoe UI", fontSize, c.Font.Style);
+                SetScaledFont(c, new Font("Segoe UI", fontSize, c.Font.Style));
             }
         }
         protected Label MakeSideLabel(string text, string tip) { Label l = new Label { Text = text, Dock = DockStyle.Top, Height = 18, TextAlign = ContentAlignment.MiddleCenter }; Tips.SetToolTip(l, tip ?? ""); return l; }
