@@ -288,9 +288,10 @@ namespace MpcObsFilmStudio
             string upper = compact.ToUpperInvariant();
             // Example: "0001PJ86A010" -> "1P/" + the unpacked body; an all-zero number leaves only
             // the type letter.
-            if (upper.Length >= 12 && IsCometPrefix(upper[4]) && IsPackedYearHalfMonth(upper.Substring(5, 4))) return (upper.Substring(0, 4).TrimStart('0').Length == 0 ? upper[4].ToString() : upper.Substring(0, 4).TrimStart('0') + upper[4].ToString()) + "/" + UnpackPackedCometBody(upper.Substring(5, 7));
-            if (upper.Length >= 8 && IsCometPrefix(upper[0]) && IsPackedYearHalfMonth(upper.Substring(1, 4))) return upper[0] + "/" + UnpackPackedCometBody(upper.Substring(1, Math.Min(7, upper.Length - 1)));
-            if (upper.Length >= 9 && IsCometPrefix(upper[0]) && upper[1] == '/' && IsPackedYearHalfMonth(upper.Substring(2, 4))) return upper[0] + "/" + UnpackPackedCometBody(upper.Substring(2, Math.Min(7, upper.Length - 2)));
+            // Comet bodies are passed in their own case, since the order field is base 62.
+            if (upper.Length >= 12 && IsCometPrefix(upper[4]) && IsPackedYearHalfMonth(upper.Substring(5, 4))) return (upper.Substring(0, 4).TrimStart('0').Length == 0 ? upper[4].ToString() : upper.Substring(0, 4).TrimStart('0') + upper[4].ToString()) + "/" + UnpackPackedCometBody(compact.Substring(5, 7));
+            if (upper.Length >= 8 && IsCometPrefix(upper[0]) && IsPackedYearHalfMonth(upper.Substring(1, 4))) return upper[0] + "/" + UnpackPackedCometBody(compact.Substring(1, Math.Min(7, upper.Length - 1)));
+            if (upper.Length >= 9 && IsCometPrefix(upper[0]) && upper[1] == '/' && IsPackedYearHalfMonth(upper.Substring(2, 4))) return upper[0] + "/" + UnpackPackedCometBody(compact.Substring(2, Math.Min(7, upper.Length - 2)));
             if (upper.Length >= 7 && IsPackedYearHalfMonth(upper.Substring(0, 4))) return UnpackPackedMinorBody(upper.Substring(0, 7));
             return raw;
         }
@@ -312,7 +313,9 @@ namespace MpcObsFilmStudio
         public static bool TryPackedPermanentNumberPrefix(string designation, out int number)
         {
             number = 0;
-            string raw = (designation ?? "").Trim();
+            // Only the end is trimmed: a fixed-column field with blank number columns keeps them,
+            // so a designation in columns 6-12 is not read as a number.
+            string raw = (designation ?? "").TrimEnd();
             if (raw.Length < 5) return false;
             string h = raw.Substring(0, 5);
             if (h[0] == '~')
@@ -394,8 +397,9 @@ namespace MpcObsFilmStudio
         private static string UnpackPackedCometBody(string body)
         {
             body = (body ?? "").PadRight(7);
-            string year = PackedYear(body).ToString(CultureInfo.InvariantCulture);
-            string halfMonth = body[3].ToString();
+            string head = body.Substring(0, 4).ToUpperInvariant();
+            string year = PackedYear(head).ToString(CultureInfo.InvariantCulture);
+            string halfMonth = head[3].ToString();
             int order = PackedCometOrder(body[4], body[5]);
             char frag = body[6];
             string number = order <= 0 ? "" : order.ToString(CultureInfo.InvariantCulture);
@@ -422,7 +426,7 @@ namespace MpcObsFilmStudio
             string raw = (packedDate ?? "").Trim();
             if (raw.Length != 5) return packedDate ?? "";
             int year = PackedYear(raw);
-            if (year <= 0) return packedDate ?? "";
+            if (year <= 0 || Century(raw[0]) == 0) return packedDate ?? "";
             int month = PackedMonth(raw[3]);
             int day = PackedDay(raw[4]);
             if (month <= 0 || day <= 0) return packedDate ?? "";
@@ -451,13 +455,14 @@ namespace MpcObsFilmStudio
             body = (body ?? "").PadRight(7);
             string year = PackedYear(body).ToString(CultureInfo.InvariantCulture);
             string halfMonth = body[3].ToString();
-            string two = body.Substring(4, 2);
             char suffix = body[6];
-            int secondNumber;
-            // Numeric cycle count only; a base-62 leading character falls back to the raw
-            // remainder below.
-            if (char.IsLetter(suffix) && int.TryParse(two, NumberStyles.Integer, CultureInfo.InvariantCulture, out secondNumber))
+            // The cycle count's first character is a base-62 tens digit, so "C3" is 123.
+            int tens = PackedNumberCode(body[4]);
+            if (char.IsLetter(suffix) && tens >= 0 && char.IsDigit(body[5]))
+            {
+                int secondNumber = tens * 10 + (body[5] - '0');
                 return year + " " + halfMonth + suffix + (secondNumber == 0 ? "" : secondNumber.ToString(CultureInfo.InvariantCulture));
+            }
 
             string fallback = body.Substring(4).Trim();
             int value;

@@ -134,9 +134,10 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
  /// <summary>
  /// Layout: 12-character id, two blanks, note "C", 16-character date, blank, 24-character
  /// coordinate block padded with ten blanks, magnitude, then the station right-aligned into columns
- /// 78-80. The result is always exactly 80 characters, cut or padded.
+ /// 78-80. The result is always exactly 80 characters, cut or padded. A packed number or a numbered
+ /// comet such as "0002P" starts in column 1; other ids end in column 12.
  /// </summary>
- static string FormatObs80(string objectId,DateTime? time,double? raDeg,double? decDeg,string mag,string band,string stn){int number;string id=ObjectDesignationDecoder.TryPackedPermanentNumberDesignation(objectId,out number)&&(objectId??"").Trim().Length==5?objectId.Trim().PadRight(12):FitLeft(objectId,12);string date=time.HasValue?FormatMpcDate(time.Value):"     00 00.00000";string coord=FormatCoord(raDeg,decDeg);string magText=FormatMag(mag,band);string line=id+"  C"+date+" "+coord+"          "+magText;line=line.PadRight(77)+FitRight(stn,3);return line.Length<=80?line.PadRight(80):line.Substring(0,80);}
+ static string FormatObs80(string objectId,DateTime? time,double? raDeg,double? decDeg,string mag,string band,string stn){int number;string id=(ObjectDesignationDecoder.TryPackedPermanentNumberDesignation(objectId,out number)||System.Text.RegularExpressions.Regex.IsMatch((objectId??"").Trim(),@"^\d{4}[CPDX]$"))&&(objectId??"").Trim().Length==5?objectId.Trim().PadRight(12):FitLeft(objectId,12);string date=time.HasValue?FormatMpcDate(time.Value):"     00 00.00000";string coord=FormatCoord(raDeg,decDeg);string magText=FormatMag(mag,band);string line=id+"  C"+date+" "+coord+"          "+magText;line=line.PadRight(77)+FitRight(stn,3);return line.Length<=80?line.PadRight(80):line.Substring(0,80);}
  /// <summary>
  /// The day field carries the time of day as a fraction. Example: the 5th at 12:00:00 gives 5.5,
  /// printed as "05.50000".

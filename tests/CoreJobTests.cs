@@ -38,6 +38,9 @@ namespace MpcObsFilmStudio.Tests
             Assert.Equal("V", ObservationConverter.ParseObs80(result.Obs80Lines[1]).Band);
             Assert.Equal(2, result.RejectedCount);
             Assert.True(ObservationConverter.LooksLikeAdesText(Ades));
+            // A numbered comet goes into columns 1-5 like a number.
+            string comet = ObservationConverter.Convert(Ades.Substring(0, Ades.IndexOf('\n') + 1) + "2P     |         |       |CCD |G96 |2024-03-10T06:00:00Z    |150.0     |10.0     |15.5|G\n", new AnalysisSettings(), null).Obs80Lines.Single();
+            Assert.StartsWith("0002P       ", comet);
             Assert.False(ObservationConverter.LooksLikeAdesText(LineG96));
         }
 
@@ -80,6 +83,11 @@ namespace MpcObsFilmStudio.Tests
         {
             Assert.Equal("K24A01A", ObjectDesignationDecoder.PackAdesObjectId("", "2024 AA1", "").Trim());
             Assert.Equal("2024 AA1", ObjectDesignationDecoder.Unpack("K24A01A"));
+            // An order number of 100 or more packs its tens as one base-62 character.
+            Assert.Equal("K07TC3A", ObjectDesignationDecoder.PackAdesObjectId("", "2007 TA123", ""));
+            Assert.Equal("2007 TA123", ObjectDesignationDecoder.Unpack("K07TC3A"));
+            // A temporary designation in columns 6-12 behind blank number columns is no packed number.
+            Assert.Equal("A1234", ObservationConverter.ParseObs80("     A1234  " + LineG96.Substring(12)).ObjectId);
             Assert.Equal(ObservationObjectClass.Numbered, ObjectClassifier.Classify("00433"));
             Assert.Equal(ObservationObjectClass.Unnumbered, ObjectClassifier.Classify("K24A01A"));
             Assert.Equal(ObservationObjectClass.Comet, ObjectClassifier.Classify("CK24A010"));
