@@ -132,8 +132,9 @@ namespace MpcObsFilmStudio
                 index++;
             }
             AddReport(result, "Analyse", "", "", "", string.Format(CultureInfo.InvariantCulture, "{0:n0} Beobachtungen aus OBS80-Spalten für Tabelle, Grafiken und Film-Daten berechnet.", result.Records.Count));
-            // At most 200 station codes get a warning row, one row per code.
-            foreach (var invalidCodeGroup in result.Records.Where(x => x.StationCodeWarning).GroupBy(x => x.ObservatoryCode ?? "").Take(200))
+            // At most 200 station codes get a warning row, one row per code. Such rows are
+            // rejected, so they are taken from the work results, not from Records.
+            foreach (var invalidCodeGroup in workResults.Where(x => x != null && x.Record != null && x.Record.StationCodeWarning).Select(x => x.Record).GroupBy(x => x.ObservatoryCode ?? "").Take(200))
             {
                 AddReport(result, "Warnung", "", "", invalidCodeGroup.Key, string.Format(CultureInfo.InvariantCulture, "Stationscode nicht in MPC ObsCodes.html gefunden: {0:n0} Beobachtungen betroffen.", invalidCodeGroup.Count()));
             }

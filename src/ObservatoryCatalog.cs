@@ -94,8 +94,9 @@ namespace MpcObsFilmStudio {
                     return site;
                 }
                 // The flag is set before downloading, so a failed download is not retried on the
-                // next unknown code.
-                if (!refreshedForUnknownCode) {
+                // next unknown code. Once prepared, other threads read without the lock, so the
+                // dictionary is not reloaded any more.
+                if (!refreshedForUnknownCode && !codesPrepared) {
                     refreshedForUnknownCode = true;
                     EnsureLocalText(true);
                     LoadSites();
