@@ -144,7 +144,8 @@ namespace MpcObsFilmStudio
                         ReportSelectionContains(settingsSnapshot.ReportChartKinds, ReportChartKind.Aladin));
                     File.WriteAllText(reportPath, html, Encoding.UTF8);
                     lastBackgroundReportPath = reportPath;
-                    BeginInvoke((MethodInvoker)(() =>
+                    // A closed form gets no menu update; the report on disk is still done.
+                    if (!IsDisposed) BeginInvoke((MethodInvoker)(() =>
                     {
                         UpdateGeneratedFileMenuState();
                     }));

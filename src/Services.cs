@@ -54,10 +54,10 @@ namespace MpcObsFilmStudio
             {
                 try
                 {
-                    RefreshCacheIfNeeded();
-                    // Clearing the caches and resetting the timestamps forces the next lookup to
-                    // reparse the freshly downloaded files.
-                    lock (Sync) { cachedRecords = null; cachedCometRecords = null; loadedUtc = DateTime.MinValue; loadedCometsUtc = DateTime.MinValue; }
+                    // The download runs under the lock, as a lookup's own reload does, so the two
+                    // never write or read the same files at once. Clearing the caches and resetting
+                    // the timestamps forces the next lookup to reparse the freshly downloaded files.
+                    lock (Sync) { RefreshCacheIfNeeded(); cachedRecords = null; cachedCometRecords = null; loadedUtc = DateTime.MinValue; loadedCometsUtc = DateTime.MinValue; }
                 }
                 catch (Exception ex) { RuntimeLog.Error("MPCORB Cache-Aktualisierung fehlgeschlagen", ex); }
             });
