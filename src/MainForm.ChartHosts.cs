@@ -117,7 +117,7 @@ namespace MpcObsFilmStudio {
             // This one handler serves every control: it sends the full current control state to
             // the chart and saves it. Any change therefore writes a complete ChartUiState for this
             // key, with fields not listed here left at their defaults.
-            EventHandler apply_sliders = (handlerSender, args) => {
+            EventHandler applyControlState = (handlerSender, args) => {
                 if (syncingSliders) {
                     return;
                 }
@@ -137,21 +137,21 @@ namespace MpcObsFilmStudio {
                 ChartUiStateStore.Save(chartStateKey, new ChartUiState { PointSizePercent = pointSlider.Value, FontPermille = fontSlider.Value, Mono = monoButton.Checked, SkyBackgroundPercent = skyBackgroundPercent, TimeBuildDurationSeconds = timeDurationSlider.Value });
             };
             // Applies chart-side trim changes to the sliders while the guard flag is set, so
-            // apply_sliders returns early for these updates.
+            // applyControlState returns early for these updates.
             chart.RangeTrimChanged += (handlerSender, args) => {
                 syncingSliders = true;
                 xRangeSlider.SetValues(chart.XLowerTrim, chart.XUpperTrim);
                 yRangeSlider.SetValues(chart.YLowerTrim, chart.YUpperTrim);
                 syncingSliders = false;
             };
-            xRangeSlider.ValueChanged += apply_sliders;
-            yRangeSlider.ValueChanged += apply_sliders;
-            pointSlider.ValueChanged += apply_sliders;
-            fontSlider.ValueChanged += apply_sliders;
-            timeDurationSlider.ValueChanged += apply_sliders;
-            monoButton.CheckedChanged += apply_sliders;
+            xRangeSlider.ValueChanged += applyControlState;
+            yRangeSlider.ValueChanged += applyControlState;
+            pointSlider.ValueChanged += applyControlState;
+            fontSlider.ValueChanged += applyControlState;
+            timeDurationSlider.ValueChanged += applyControlState;
+            monoButton.CheckedChanged += applyControlState;
             if (skyBackgroundSlider != null) {
-                skyBackgroundSlider.ValueChanged += apply_sliders;
+                skyBackgroundSlider.ValueChanged += applyControlState;
             }
             // Keeps the toggle button's pressed state and highlight colour in step with the chart,
             // including when the animation ends on its own.
@@ -160,7 +160,7 @@ namespace MpcObsFilmStudio {
                 timeButton.BackColor = chart.TimeBuildActive ? System.Drawing.Color.FromArgb(205, 228, 255) : System.Drawing.SystemColors.Control;
             };
             timeButton.Click += (handlerSender, args) => { if (!chart.UsesUtcAxis) { chart.ToggleTimeBuild(); } };
-            // Each assignment below raises ValueChanged, so apply_sliders runs several times and
+            // Each assignment below raises ValueChanged, so applyControlState runs several times and
             // saves state several times. The last run stores the defaults. ResetView runs
             // afterwards so the chart's own view reset wins.
             resetView.Click += (handlerSender, args) => {
@@ -205,7 +205,7 @@ namespace MpcObsFilmStudio {
             chart.SetPointDensityMode(appSettings != null && appSettings.UsePointDensityMode, appSettings == null ? 10000 : appSettings.PointDensityThreshold);
             chart.SetTimeBuildDurationSeconds(timeDurationSlider.Value);
             // Only the sky map gets an explicit opacity at startup. Other charts keep whatever the
-            // chart uses by default until a control change calls apply_sliders.
+            // chart uses by default until a control change calls applyControlState.
             if (skyBackgroundSlider != null) {
                 chart.SetSkyBackgroundAlphaPercent(skyBackgroundSlider.Value);
             }
@@ -298,7 +298,7 @@ namespace MpcObsFilmStudio {
             toolTip.SetToolTip(fontSlider, "Schriftgröße dieser WAMO-Grafik in Promille der Zeichenfläche. Die Stellung wird für dieses Fenster gespeichert.");
             toolTip.SetToolTip(monoButton, "Wenn gedrückt, werden alle Objektklassen in dieser WAMO-Grafik einfarbig gezeichnet.");
             bool syncingSliders = false;
-            EventHandler apply_sliders = (handlerSender, args) => {
+            EventHandler applyControlState = (handlerSender, args) => {
                 if (syncingSliders) {
                     return;
                 }
@@ -319,12 +319,12 @@ namespace MpcObsFilmStudio {
                 yRangeSlider.SetValues(chart.YLowerTrim, chart.YUpperTrim);
                 syncingSliders = false;
             };
-            xRangeSlider.ValueChanged += apply_sliders;
-            yRangeSlider.ValueChanged += apply_sliders;
-            pointSlider.ValueChanged += apply_sliders;
-            fontSlider.ValueChanged += apply_sliders;
-            monoButton.CheckedChanged += apply_sliders;
-            logButton.CheckedChanged += apply_sliders;
+            xRangeSlider.ValueChanged += applyControlState;
+            yRangeSlider.ValueChanged += applyControlState;
+            pointSlider.ValueChanged += applyControlState;
+            fontSlider.ValueChanged += applyControlState;
+            monoButton.CheckedChanged += applyControlState;
+            logButton.CheckedChanged += applyControlState;
             resetView.Click += (handlerSender, args) => {
                 xRangeSlider.SetValues(0, 1000);
                 yRangeSlider.SetValues(0, 1000);
