@@ -120,13 +120,11 @@ namespace MpcObsFilmStudio
             graphicsMenu.DropDownItems.Add("1D/2D/3D/4D-Auswahlen exportieren...", null, (_, __) => ExportGenericPresets());
             // The item just added is the last one in the list, so it is read back by index to set
             // its tooltip. Nothing may be inserted between the Add and this line.
-            var presetExportMenuItem = (ToolStripMenuItem)graphicsMenu.DropDownItems[graphicsMenu.DropDownItems.Count - 1];
-            presetExportMenuItem.ToolTipText = "Speichert alle frei angelegten 1D-, 2D-, 3D- und 4D-Auswahlen in eine austauschbare Datei.";
+            graphicsMenu.DropDownItems[graphicsMenu.DropDownItems.Count - 1].ToolTipText = "Speichert alle frei angelegten 1D-, 2D-, 3D- und 4D-Auswahlen in eine austauschbare Datei.";
             graphicsMenu.DropDownItems.Add("1D/2D/3D/4D-Auswahlen importieren...", null, (_, __) => ImportGenericPresets());
             // This is the same read-back by index as for the export item above. It is valid only
             // while this item is the last one added.
-            var presetImportMenuItem = (ToolStripMenuItem)graphicsMenu.DropDownItems[graphicsMenu.DropDownItems.Count - 1];
-            presetImportMenuItem.ToolTipText = "Liest frei angelegte 1D-, 2D-, 3D- und 4D-Auswahlen aus einer Datei ein und ergänzt das Grafik-Menü.";
+            graphicsMenu.DropDownItems[graphicsMenu.DropDownItems.Count - 1].ToolTipText = "Liest frei angelegte 1D-, 2D-, 3D- und 4D-Auswahlen aus einer Datei ein und ergänzt das Grafik-Menü.";
             graphicsMenu.DropDownItems.Add(new ToolStripSeparator());
             // The graphics menu shares the same refresh of window check marks.
             graphicsMenu.DropDownOpening += (_, __) => UpdateWindowMenuChecks();

@@ -24,8 +24,7 @@ namespace MpcObsFilmStudio
         {
             try
             {
-                var states = MpcObsFilmStudio.WindowConfigurationStore.LoadRuntime();
-                return states ?? new System.Collections.Generic.Dictionary<string, MpcObsFilmStudio.WindowConfigurationState>(System.StringComparer.OrdinalIgnoreCase);
+                return MpcObsFilmStudio.WindowConfigurationStore.LoadRuntime() ?? new System.Collections.Generic.Dictionary<string, MpcObsFilmStudio.WindowConfigurationState>(System.StringComparer.OrdinalIgnoreCase);
             }
             catch (Exception ex)
             {

@@ -241,15 +241,13 @@ namespace MpcObsFilmStudio
             if (string.IsNullOrWhiteSpace(key)) return;
             if (!windowMenuItems.ContainsKey(key))
             {
-                string display = WindowTitle(title);
-                ToolStripMenuItem item = new ToolStripMenuItem(display, null, delegate { ActivateWindow(key); });
+                ToolStripMenuItem item = new ToolStripMenuItem(WindowTitle(title), null, delegate { ActivateWindow(key); });
                 windowMenuItems[key] = item;
                 windowMenu.DropDownItems.Add(item);
             }
             if (IsGraphicWindowKey(key) && graphicsMenu != null && !graphicsWindowMenuItems.ContainsKey(key))
             {
-                string display = WindowTitle(title);
-                ToolStripMenuItem graphicItem = new ToolStripMenuItem(display, null, delegate { ActivateWindow(key); });
+                ToolStripMenuItem graphicItem = new ToolStripMenuItem(WindowTitle(title), null, delegate { ActivateWindow(key); });
                 graphicsWindowMenuItems[key] = graphicItem;
                 graphicsMenu.DropDownItems.Add(graphicItem);
             }
@@ -451,8 +449,7 @@ namespace MpcObsFilmStudio
         {
             if (menu == null) return;
             menu.DropDownItems.Clear();
-            ToolStripMenuItem showItem = new ToolStripMenuItem(kind + " Fenster anzeigen", null, delegate { ActivateWindow("generic_" + kind.ToLowerInvariant()); });
-            menu.DropDownItems.Add(showItem);
+            menu.DropDownItems.Add(new ToolStripMenuItem(kind + " Fenster anzeigen", null, delegate { ActivateWindow("generic_" + kind.ToLowerInvariant()); }));
             menu.DropDownItems.Add(new ToolStripSeparator());
             List<GenericChartPreset> presets = GenericChartPresetStore.LoadAll(kind);
             if (presets.Count == 0)
