@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Globalization;
-using System.IO.Compression;
 using System.IO;
 using System.Text;
-using System.Threading;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace MpcObsFilmStudio

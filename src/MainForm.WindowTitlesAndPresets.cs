@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace MpcObsFilmStudio
 {

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
-using Microsoft.Web.WebView2.Core;
 
 namespace MpcObsFilmStudio
 {
