@@ -86,8 +86,7 @@ namespace MpcObsFilmStudio
             }
             foreach (string path in recent.Take(10))
             {
-                string captured = path;
-                var item = new ToolStripMenuItem(Path.GetFileName(path), null, delegate { LoadInputFile(captured, true); });
+                var item = new ToolStripMenuItem(Path.GetFileName(path), null, delegate { LoadInputFile(path, true); });
                 item.ToolTipText = path;
                 recentFilesMenuItem.DropDownItems.Add(item);
             }

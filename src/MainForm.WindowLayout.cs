@@ -464,11 +464,9 @@ internal sealed partial class MainForm : Form
         if (!recent.Any(x => string.Equals(x, standardPath, StringComparison.OrdinalIgnoreCase))) recent.Insert(0, standardPath);
         foreach (var path in recent)
         {
-            // The path is copied per iteration so each menu item loads its own file.
-            var captured = path;
             string title = Path.GetFileNameWithoutExtension(path);
             if (string.IsNullOrWhiteSpace(title)) title = path;
-            var item = new ToolStripMenuItem(title, null, delegate { LoadWindowConfiguration(captured); });
+            var item = new ToolStripMenuItem(title, null, delegate { LoadWindowConfiguration(path); });
             item.ToolTipText = path;
             recentWindowConfigurationsMenuItem.DropDownItems.Add(item);
         }
