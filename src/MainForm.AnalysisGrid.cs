@@ -194,8 +194,7 @@ namespace MpcObsFilmStudio
             {
                 return;
             }
-            int noteIndex = analysisGrid.Columns["Note"].Index;
-            analysisGrid.InvalidateColumn(noteIndex);
+            analysisGrid.InvalidateColumn(analysisGrid.Columns["Note"].Index);
         }
 
         /// <summary>

@@ -135,8 +135,7 @@ namespace MpcObsFilmStudio
         /// </summary>
         private int ChartUpdateStepCount()
         {
-            int visibleCount = DataWindowKeys().Count(IsWindowVisibleForDataUpdate);
-            return Math.Max(1, visibleCount);
+            return Math.Max(1, DataWindowKeys().Count(IsWindowVisibleForDataUpdate));
         }
 
         private static void StepProgress(LoadProgressDialog progress)

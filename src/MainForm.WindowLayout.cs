@@ -377,8 +377,7 @@ internal sealed partial class MainForm : Form
 
     private void ArrangeWindowsCascade()
     {
-        var visible = VisibleNormalWindows(null);
-        ArrangeVisibleCascade(visible);
+        ArrangeVisibleCascade(VisibleNormalWindows(null));
     }
 
     private void SaveWindowConfiguration()
@@ -437,8 +436,7 @@ internal sealed partial class MainForm : Form
     private void LoadStandardWindowConfiguration()
     {
         EnsureStandardWindowConfiguration();
-        string path = WindowConfigurationStore.StandardPath();
-        LoadWindowConfiguration(path);
+        LoadWindowConfiguration(WindowConfigurationStore.StandardPath());
     }
 
     private static bool IsStandardWindowConfiguration(string path)

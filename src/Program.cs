@@ -122,8 +122,7 @@ namespace MpcObsFilmStudio
             {
                     string reportsDir = Path.Combine(ProjectPaths.Root, "reports");
                     Directory.CreateDirectory(reportsDir);
-                    string reportFile = reportFileName;
-                    string reportPath = Path.Combine(reportsDir, reportFile);
+                    string reportPath = Path.Combine(reportsDir, reportFileName);
                     RuntimeLog.Info("Hintergrund-Report gestartet: " + reportPath + ", Records=" + recordsSnapshot.Count.ToString(CultureInfo.InvariantCulture));
                     string reportNote;
                     // Charts below are rendered from the thinned list, while the period text
