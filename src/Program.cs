@@ -270,7 +270,7 @@ namespace MpcObsFilmStudio
                 // indices are 0, 2, 5, 7, … up to 119,999. Rounding can land two neighbouring i on
                 // the same index only when step is below 1, which cannot happen here because the
                 // cap is at most the count.
-                double step = (double)(source.Count - 1) / (double)(reportLimit - 1);
+                double step = (double)(source.Count - 1) / (reportLimit - 1);
                 for (int i = 0; i < reportLimit; i++)
                 {
                     int idx = (int)Math.Round(i * step);
