@@ -9,8 +9,7 @@ using System.Windows.Forms;
 
 namespace MpcObsFilmStudio
 {
-    internal sealed partial class MainForm : System.Windows.Forms.Form
-
+    internal sealed partial class MainForm : Form
     {
         private void UpdateSettingsStatus()
         {
@@ -257,7 +256,7 @@ namespace MpcObsFilmStudio
                         if (!string.Equals(multiStationAltAzWarningFile, currentInputFileName ?? "", StringComparison.OrdinalIgnoreCase))
                         {
                             multiStationAltAzWarningFile = currentInputFileName ?? "";
-                            System.Windows.Forms.MessageBox.Show(this, "Die Datei enthält Beobachtungen mehrerer Stationen. Die Grafik Azimut/Höhe wird deshalb nicht gemischt angezeigt.", "Mehrere Stationen", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                            MessageBox.Show(this, "Die Datei enthält Beobachtungen mehrerer Stationen. Die Grafik Azimut/Höhe wird deshalb nicht gemischt angezeigt.", "Mehrere Stationen", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                     }
                     else
