@@ -3,9 +3,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Drawing.Drawing2D;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Windows.Forms;
 
 namespace MpcObsFilmStudio;
