@@ -395,8 +395,8 @@ namespace MpcObsFilmStudio
                 }
                 catch { }
             });
-            worker.IsBackground = true;
             // The worker is marked background so it cannot keep the process alive on exit.
+            worker.IsBackground = true;
             worker.SetApartmentState(ApartmentState.STA);
             worker.Start();
         }

@@ -267,8 +267,8 @@ namespace MpcObsFilmStudio
         }
 
         /// <summary>
-        /// A grid without overlap. Unless keepOrder is set, the windows keep their reading order
-        /// (top to bottom, then left to right) so each lands near where it was.
+        /// A grid without overlap. Unless keepOrder is set, the windows are placed in their reading
+        /// order (top to bottom, then left to right) so each lands near where it was.
         /// </summary>
         private void ArrangeNoOverlapGrid(List<Form> forms, bool keepOrder)
         {
