@@ -19,7 +19,7 @@ namespace MpcObsFilmStudio
         /// </summary>
         private void CreateMovieWizard()
         {
-            List<ObservationRecord> records = GetG96MovieRecords();
+            List<ObservationRecord> records = GetMovieRecords();
             List<WamoDeltaRecord> wamoDeltaRecords = wamoDeltaScatter == null ? new List<WamoDeltaRecord>() : wamoDeltaScatter.GetRecords();
             // With no usable observations the wizard is never opened, so every later step can
             // assume at least one record.

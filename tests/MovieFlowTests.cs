@@ -201,7 +201,7 @@ namespace MpcObsFilmStudio.Tests
                     SetField(form, "converted", analysed);
                     SetField(form, "currentInputFileName", "zwei_naechte.txt");
                     var settings = new AnalysisSettings { MovieResolution = "320x200", MovieFps = 5, MovieLengthSeconds = 12, MovieIntro = false, MovieOutro = false };
-                    var records = (List<ObservationRecord>)Call(form, "GetG96MovieRecords");
+                    var records = (List<ObservationRecord>)Call(form, "GetMovieRecords");
                     int nights = (int)Call(typeof(MainForm), "CountMovieNights", records, settings);
                     Assert.Equal(2, nights);
                     var options = new MovieCreationOptions
