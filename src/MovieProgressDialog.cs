@@ -290,8 +290,8 @@ namespace MpcObsFilmStudio
                 double elapsed = stopwatch.Elapsed.TotalSeconds;
                 // Average seconds per item so far; remaining time is linear extrapolation, e.g. 20
                 // s for 50 of 200 items gives 60 s left.
-                double haltungZeit = elapsed / Math.Max(1, current);
-                TimeSpan eta = TimeSpan.FromSeconds(Math.Max(0, (total - current) * haltungZeit));
+                double secondsPerItem = elapsed / Math.Max(1, current);
+                TimeSpan eta = TimeSpan.FromSeconds(Math.Max(0, (total - current) * secondsPerItem));
                 etaLabel.Text = "ETA: " + FormatDuration(eta) + " | Ende: " + DateTime.Now.Add(eta).ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
