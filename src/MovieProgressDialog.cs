@@ -277,8 +277,7 @@ namespace MpcObsFilmStudio
             lastUiUpdate = now;
 
             // Bar is scaled to 0..1000 for per-mille resolution, e.g. 37 of 120 frames gives 308.
-            int value = Math.Max(0, Math.Min(1000, (int)Math.Round((current * 1000.0) / Math.Max(1, total))));
-            progressBar.Value = value;
+            progressBar.Value = Math.Max(0, Math.Min(1000, (int)Math.Round((current * 1000.0) / Math.Max(1, total))));
             counterLabel.Text = string.Format(CultureInfo.InvariantCulture, "{0:n0} von {1:n0} {2}", current, total, unitText);
 
             if (current <= 0)
