@@ -71,7 +71,7 @@ internal static class FilmDataExporter
     /// Always quotes the field and doubles any inner quotes, e.g. ab"c becomes "ab""c". Null is
     /// written as "".
     /// </summary>
-    private static StringBuilder AppendCsv(StringBuilder sb, string? value)
+    private static StringBuilder AppendCsv(StringBuilder sb, string value)
     {
         value ??= "";
         sb.Append('"').Append(value.Replace("\"", "\"\"")).Append('"');
