@@ -561,7 +561,7 @@ namespace MpcObsFilmStudio {
                 // Points are painted in descending depth order: greater depth is farther away
                 // (smaller scale), so nearer points are drawn last and end up on top.
                 foreach (var p in projected.OrderByDescending(p => p.Depth)) {
-                    using (var brush = new SolidBrush(monoButton.Checked ? BlueForU(p.U, phase) : ColorForU(p.U, phase)))
+                    using (var brush = new SolidBrush(monoButton.Checked ? MonoColorForU(p.U, phase) : ColorForU(p.U, phase)))
                         g.FillEllipse(brush, p.X - p.Radius, p.Y - p.Radius, p.Radius * 2, p.Radius * 2);
                 }
             }
@@ -680,12 +680,12 @@ namespace MpcObsFilmStudio {
         /// Points fade from gray 132 toward a greenish tone within 0.18 of the current phase.
         /// Example: distance 0.09 gives a = 0.5 and RGB (115, 180, 123).
         /// </summary>
-        private static Color BlueForU(double value, double phase) {
+        private static Color MonoColorForU(double value, double phase) {
             value = Math.Max(0, Math.Min(1, value));
             double d = Math.Abs(value - Math.Max(0, Math.Min(1, phase)));
             double a = Math.Max(0.0, 1.0 - d / 0.18);
-            int b = 132;
-            return Color.FromArgb((int)(b - 34 * a), (int)(b + 96 * a), (int)(b - 18 * a));
+            int gray = 132;
+            return Color.FromArgb((int)(gray - 34 * a), (int)(gray + 96 * a), (int)(gray - 18 * a));
         }
 
         /// <summary>
