@@ -607,14 +607,14 @@ namespace MpcObsFilmStudio
             double zz = z * sp + yr * cp;
 
             double scale = Math.Min(rect.Width, rect.Height) * 0.34 * zoom / (1.9 + zz * 0.25);
-            float sx = (float)(rect.Left + rect.Width / 2.0 + xr * scale);
-            float sy2 = (float)(rect.Top + rect.Height / 2.0 - yy * scale);
+            float px = (float)(rect.Left + rect.Width / 2.0 + xr * scale);
+            float py = (float)(rect.Top + rect.Height / 2.0 - yy * scale);
             return new GenericProjectedPoint
             {
-                X = sx,
-                Y = sy2,
+                X = px,
+                Y = py,
                 Depth = zz,
-                Visible = sx >= rect.Left - 20 && sx <= rect.Right + 20 && sy2 >= rect.Top - 20 && sy2 <= rect.Bottom + 20
+                Visible = px >= rect.Left - 20 && px <= rect.Right + 20 && py >= rect.Top - 20 && py <= rect.Bottom + 20
             };
         }
 
