@@ -312,8 +312,8 @@ namespace MpcObsFilmStudio
             using (Pen axis = new Pen(Color.FromArgb(90, 90, 90)))
             using (Pen grid = new Pen(Color.FromArgb(225, 225, 225)))
             {
-                int titleHeight;
-                DrawChartHeader(g, bounds, "2D - " + xDef.Label + " / " + yDef.Label, CurrentFileName, titleFont, black, out titleHeight);
+                int headerBottom;
+                DrawChartHeader(g, bounds, "2D - " + xDef.Label + " / " + yDef.Label, CurrentFileName, titleFont, black, out headerBottom);
                 // Below 430 x 270 px the chart uses smaller bottom and right margins so the plot
                 // area stays usable.
                 bool compact = bounds.Width < 430 || bounds.Height < 270;
@@ -336,7 +336,7 @@ namespace MpcObsFilmStudio
                 }
 
                 int leftMargin = DynamicLeftMargin(g, yDef, yMin, yMax, logYButton.Checked, compact);
-                Rectangle rect = new Rectangle(bounds.Left + leftMargin, titleHeight + (compact ? 4 : 8), Math.Max(20, bounds.Width - leftMargin - right), Math.Max(20, bounds.Bottom - titleHeight - bottom));
+                Rectangle rect = new Rectangle(bounds.Left + leftMargin, headerBottom + (compact ? 4 : 8), Math.Max(20, bounds.Width - leftMargin - right), Math.Max(20, bounds.Bottom - headerBottom - bottom));
                 g.DrawRectangle(axis, rect);
                 // The frame is still drawn so an empty chart keeps its layout. The message is
                 // centred in the whole bounds, not in the plot rectangle.
