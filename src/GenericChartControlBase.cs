@@ -4,20 +4,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using Application = System.Windows.Forms.Application;
-using ColorDialog = System.Windows.Forms.ColorDialog;
-using DataGridView = System.Windows.Forms.DataGridView;
-using DataGridViewColumn = System.Windows.Forms.DataGridViewColumn;
-using DataGridViewHeaderCell = System.Windows.Forms.DataGridViewHeaderCell;
-using DataGridViewRow = System.Windows.Forms.DataGridViewRow;
-using DataGridViewSelectionMode = System.Windows.Forms.DataGridViewSelectionMode;
-using DataGridViewTriState = System.Windows.Forms.DataGridViewTriState;
-using Form = System.Windows.Forms.Form;
-using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
-using MessageBoxDefaultButton = System.Windows.Forms.MessageBoxDefaultButton;
-using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using PictureBox = System.Windows.Forms.PictureBox;
-using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
 
 namespace MpcObsFilmStudio {
     internal abstract class GenericChartControlBase : UserControl {
