@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.Linq;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Web.Script.Serialization;
-using System.Web.UI;
 using System.Windows.Forms;
 
 namespace MpcObsFilmStudio
