@@ -98,8 +98,8 @@ namespace MpcObsFilmStudio
                     int lx = ValueToPixel(lowerValue);
                     int ux = ValueToPixel(upperValue);
                     e.Graphics.DrawLine(active, lx, railY, ux, railY);
-                    DrawThumb(e.Graphics, ThumbBrush(thumb, selectedThumbPen, hoverThumbPen, 1), lx, railY, 1);
-                    DrawThumb(e.Graphics, ThumbBrush(thumb, selectedThumbPen, hoverThumbPen, 2), ux, railY, 2);
+                    DrawThumb(e.Graphics, ThumbPen(thumb, selectedThumbPen, hoverThumbPen, 1), lx, railY, 1);
+                    DrawThumb(e.Graphics, ThumbPen(thumb, selectedThumbPen, hoverThumbPen, 2), ux, railY, 2);
                     DrawHorizontalValueLabel(e.Graphics, labelBrush, ValueLabel(lowerValue), lx, railY - 20);
                     DrawHorizontalValueLabel(e.Graphics, labelBrush, ValueLabel(upperValue), ux, railY - 20);
                 }
@@ -111,8 +111,8 @@ namespace MpcObsFilmStudio
                     int yUpper = ValueToPixel(upperValue);
                     // Upper is drawn above lower because larger values map higher.
                     e.Graphics.DrawLine(active, railX, yUpper, railX, yLower);
-                    DrawThumb(e.Graphics, ThumbBrush(thumb, selectedThumbPen, hoverThumbPen, 1), railX, yLower, 1);
-                    DrawThumb(e.Graphics, ThumbBrush(thumb, selectedThumbPen, hoverThumbPen, 2), railX, yUpper, 2);
+                    DrawThumb(e.Graphics, ThumbPen(thumb, selectedThumbPen, hoverThumbPen, 1), railX, yLower, 1);
+                    DrawThumb(e.Graphics, ThumbPen(thumb, selectedThumbPen, hoverThumbPen, 2), railX, yUpper, 2);
                     DrawVerticalValueLabel(e.Graphics, labelBrush, ValueLabel(upperValue), railX + 22, yUpper);
                     DrawVerticalValueLabel(e.Graphics, labelBrush, ValueLabel(lowerValue), railX + 22, yLower);
                 }
@@ -296,7 +296,7 @@ namespace MpcObsFilmStudio
             return (int)Math.Round(Minimum + fraction * (Maximum - Minimum));
         }
 
-        private Pen ThumbBrush(Pen normal, Pen active, Pen hover, int thumb)
+        private Pen ThumbPen(Pen normal, Pen active, Pen hover, int thumb)
         {
             // Hover styling takes precedence over selection.
             if (thumb == hoverThumb) return hover;
