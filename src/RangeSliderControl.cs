@@ -353,7 +353,7 @@ namespace MpcObsFilmStudio
             // to the right of x0. That is why x0 is kept size.Height from the right edge and yBase
             // at least size.Width from the top.
             float x0 = Math.Max(0f, Math.Min(Width - size.Height - 2f, (float)(x + Math.Max(1, Font.Height))));
-            float yBase = Math.Max(size.Width + 2f, Math.Min((float)(Height - 2), (float)(y + size.Width / 2.0f)));
+            float yBase = Math.Max(size.Width + 2f, Math.Min(Height - 2, y + size.Width / 2.0f));
             // Saving and restoring the state keeps the rotation from affecting later drawing.
             GraphicsState state = g.Save();
             g.TranslateTransform(x0, yBase);
