@@ -28,7 +28,7 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
  /// Mode words are matched only with surrounding spaces, to avoid hits inside designations.
  /// </summary>
  static bool IsNonOpticalObs80(string line){ var u=line.ToUpperInvariant(); return u.Contains(" RAD ")||u.Contains(" RDR ")||u.Contains(" SAT ")||u.Contains(" ROV "); }
- internal static ObservationRecord ParseObs80(string line){ var p=line.PadRight(80); string objectId=ObjectDesignationDecoder.NormalizeFixedObs80ObjectId(SafeSubstring(p,0,12)); string obs="";obs=ExtractObs80ObservatoryCode(line); DateTime? t=ParseObs80Date(SafeSubstring(p,15,17)); double? ra,dec;ra=null;dec=null; string raTxt=SafeSubstring(p,32,24); ParseRaDec(raTxt,out ra,out dec); string band=SafeSubstring(p,70,1).Trim(); return new ObservationRecord{ObjectId=objectId,ObjectClass=ObjectClassifier.Classify(objectId),ObservatoryCode=obs,TimeUtc=t,RaDeg=ra,DecDeg=dec,Magnitude=ParseDouble(SafeSubstring(p,65,5).Trim()),Band=band,DiscoveryMark=SafeSubstring(p,12,1).Trim(),Note1=SafeSubstring(p,13,1).Trim(),Note2=SafeSubstring(p,14,1).Trim(),Obs80Line=line.Length>80?line.Substring(0,80):p,SourceFormat="OBS80"}; }
+ internal static ObservationRecord ParseObs80(string line){ var p=line.PadRight(80); string objectId=ObjectDesignationDecoder.NormalizeFixedObs80ObjectId(SafeSubstring(p,0,12)); string obs=ExtractObs80ObservatoryCode(line); DateTime? t=ParseObs80Date(SafeSubstring(p,15,17)); double? ra,dec; ParseRaDec(SafeSubstring(p,32,24),out ra,out dec); string band=SafeSubstring(p,70,1).Trim(); return new ObservationRecord{ObjectId=objectId,ObjectClass=ObjectClassifier.Classify(objectId),ObservatoryCode=obs,TimeUtc=t,RaDeg=ra,DecDeg=dec,Magnitude=ParseDouble(SafeSubstring(p,65,5).Trim()),Band=band,DiscoveryMark=SafeSubstring(p,12,1).Trim(),Note1=SafeSubstring(p,13,1).Trim(),Note2=SafeSubstring(p,14,1).Trim(),Obs80Line=line.Length>80?line.Substring(0,80):p,SourceFormat="OBS80"}; }
  static string NormalizeObs80Line(string line,AnalysisSettings settings){
   string existing=ExtractObs80ObservatoryCode(line);
   string p=line.Length>80?line.Substring(0,80):line.PadRight(80);
@@ -68,15 +68,15 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
   // The first non-comment pipe row is taken as the header, and later rows are mapped by position.
   // Rows with fewer than min(4, header width) cells are dropped silently, without counting them as
   // rejected.
-  foreach(var line0 in lines){ try{ var line=line0.Trim(); if(line.Length==0||line.StartsWith("#")||line.StartsWith("!"))continue; var parts=line.Split('|').Select(x=>x.Trim()).ToArray(); if(header==null){header=parts;continue;} if(IsRepeatedAdesHeader(header,parts))continue; if(parts.Length<Math.Min(4,header.Length))continue; var row=BuildRow(header,parts);
+  foreach(var original in lines){ try{ var line=original.Trim(); if(line.Length==0||line.StartsWith("#")||line.StartsWith("!"))continue; var parts=line.Split('|').Select(x=>x.Trim()).ToArray(); if(header==null){header=parts;continue;} if(IsRepeatedAdesHeader(header,parts))continue; if(parts.Length<Math.Min(4,header.Length))continue; var row=BuildRow(header,parts);
    // Explicit non-optical modes are rejected before the optical check, so a row with RA/Dec but
    // mode "RAD" is still discarded.
    string mode=Pick(row,"mode","astCat","type","obsType"); if(IsRejectedMode(mode)){result.RejectedCount++;AddReport(result,"Verworfen",PickObjectId(row),Pick(row,"obsTime","trkSub"),Pick(row,"stn","obsCode"),"ADES-Zeile ist Satellit/Radar/Rover oder nicht optisch.");continue;}
    if(!LooksOptical(row,mode)){result.RejectedCount++;AddReport(result,"Verworfen",PickObjectId(row),Pick(row,"obsTime"),Pick(row,"stn","obsCode"),"Keine optische ADES-Astrometrie erkannt.");continue;}
    // The station must be exactly three letters or digits, because FormatObs80 writes it into the
    // three columns 78-80.
-   string stationCode1=Pick(row,"stn","obsCode","observatory","mpcCode"); if(string.IsNullOrWhiteSpace(stationCode1)||!IsObservatoryCode(stationCode1)){result.RejectedCount++;AddReport(result,"Verworfen",PickObjectId(row),Pick(row,"obsTime"),stationCode1,"ADES-Zeile ohne gültigen MPC-Stationscode verworfen.");continue;}
-   string reason;var rec=FromAdesRow(row,settings,out reason);if(rec==null){result.RejectedCount++;AddReport(result,"Verworfen",PickObjectId(row),Pick(row,"obsTime"),stationCode1,reason);continue;}
+   string stationCode=Pick(row,"stn","obsCode","observatory","mpcCode"); if(string.IsNullOrWhiteSpace(stationCode)||!IsObservatoryCode(stationCode)){result.RejectedCount++;AddReport(result,"Verworfen",PickObjectId(row),Pick(row,"obsTime"),stationCode,"ADES-Zeile ohne gültigen MPC-Stationscode verworfen.");continue;}
+   string reason;var rec=FromAdesRow(row,settings,out reason);if(rec==null){result.RejectedCount++;AddReport(result,"Verworfen",PickObjectId(row),Pick(row,"obsTime"),stationCode,reason);continue;}
    result.Obs80Lines.Add(rec.Obs80Line); if(rec.TimeUtc.HasValue)dates.Add(rec.TimeUtc.Value); if(!string.IsNullOrWhiteSpace(rec.ObservatoryCode))stations.Add(rec.ObservatoryCode.Trim().ToUpperInvariant()); n++;
   }finally{if(progress!=null)progress.Step();} }
   AddReport(result,"ADES","","","",string.Format(CultureInfo.InvariantCulture,"{0:n0} optische ADES-Zeilen nach OBS80 umgewandelt.",n));
