@@ -103,7 +103,7 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
   string trk=Pick(row,"trkSub","trackletID","trackletId");
   string objectId=ObjectDesignationDecoder.PackAdesObjectId(permId,provId,trk);
   if(string.IsNullOrWhiteSpace(objectId)){rejectionReason="ADES-Zeile ohne verwertbare Objektbezeichnung verworfen.";return null;}
-  // OBS80 reserves 12 columns for the object; longer ids would be truncated by FitLeft and could
+  // OBS80 reserves 12 columns for the object; longer ids would be truncated by FitRight and could
   // merge different objects.
   if(objectId.Trim().Length>12){rejectionReason="ADES-Objektbezeichnung ist länger als das 12-stellige OBS80-Objektfeld und kann nicht sicher gepackt werden.";return null;}
   string stn=Pick(row,"stn","obsCode","observatory","mpcCode");
@@ -137,7 +137,7 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
  /// 78-80. The result is always exactly 80 characters, cut or padded. A packed number or a numbered
  /// comet such as "0002P" starts in column 1; other ids end in column 12.
  /// </summary>
- static string FormatObs80(string objectId,DateTime? time,double? raDeg,double? decDeg,string mag,string band,string stn){int number;string id=(ObjectDesignationDecoder.TryPackedPermanentNumberDesignation(objectId,out number)||System.Text.RegularExpressions.Regex.IsMatch((objectId??"").Trim(),@"^\d{4}[CPDX]$"))&&(objectId??"").Trim().Length==5?objectId.Trim().PadRight(12):FitLeft(objectId,12);string date=time.HasValue?FormatMpcDate(time.Value):"     00 00.00000";string coord=FormatCoord(raDeg,decDeg);string magText=FormatMag(mag,band);string line=id+"  C"+date+" "+coord+"          "+magText;line=line.PadRight(77)+FitRight(stn,3);return line.Length<=80?line.PadRight(80):line.Substring(0,80);}
+ static string FormatObs80(string objectId,DateTime? time,double? raDeg,double? decDeg,string mag,string band,string stn){int number;string id=(ObjectDesignationDecoder.TryPackedPermanentNumberDesignation(objectId,out number)||System.Text.RegularExpressions.Regex.IsMatch((objectId??"").Trim(),@"^\d{4}[CPDX]$"))&&(objectId??"").Trim().Length==5?objectId.Trim().PadRight(12):FitRight(objectId,12);string date=time.HasValue?FormatMpcDate(time.Value):"     00 00.00000";string coord=FormatCoord(raDeg,decDeg);string magText=FormatMag(mag,band);string line=id+"  C"+date+" "+coord+"          "+magText;line=line.PadRight(77)+FitRight(stn,3);return line.Length<=80?line.PadRight(80):line.Substring(0,80);}
  /// <summary>
  /// The day field carries the time of day as a fraction. Example: the 5th at 12:00:00 gives 5.5,
  /// printed as "05.50000".
@@ -180,7 +180,6 @@ internal static class ObservationConverter {static readonly HashSet<string> Opti
  /// Clamps the range to the text and returns "" when the start is past the end.
  /// </summary>
  static string SafeSubstring(string text,int start,int length){if(string.IsNullOrEmpty(text)||start>=text.Length)return "";if(start+length>text.Length)length=text.Length-start;return text.Substring(start,length);}
- static string FitLeft(string text,int width){text=(text??"").Trim(); if(text.Length>width)text=text.Substring(0,width);return text.PadLeft(width);}
  /// <summary>
  /// Text is padded on the left, so codes shorter than the width end up right-aligned.
  /// </summary>
