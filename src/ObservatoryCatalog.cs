@@ -292,30 +292,30 @@ namespace MpcObsFilmStudio {
             double jd = JulianDate(utc);
             double n = jd - 2451545.0;
             double Lp = NormalizeDeg(218.316 + 13.176396 * n);
-            double D = NormalizeDeg(134.963 + 13.064993 * n);
+            double Mp = NormalizeDeg(134.963 + 13.064993 * n);
             double M = NormalizeDeg(357.529 + 0.98560028 * n);
-            double Mp = NormalizeDeg(297.850 + 12.190749 * n);
+            double D = NormalizeDeg(297.850 + 12.190749 * n);
             double F = NormalizeDeg(93.272 + 13.229350 * n);
             double lambda = Lp
-                + 6.289 * SinDeg(D)
-                + 1.274 * SinDeg(2.0 * Mp - D)
-                + 0.658 * SinDeg(2.0 * Mp)
-                + 0.214 * SinDeg(2.0 * D)
+                + 6.289 * SinDeg(Mp)
+                + 1.274 * SinDeg(2.0 * D - Mp)
+                + 0.658 * SinDeg(2.0 * D)
+                + 0.214 * SinDeg(2.0 * Mp)
                 - 0.186 * SinDeg(M)
                 - 0.114 * SinDeg(2.0 * F)
-                + 0.059 * SinDeg(2.0 * Mp - 2.0 * D)
-                + 0.057 * SinDeg(2.0 * Mp - M - D)
-                + 0.053 * SinDeg(2.0 * Mp + D)
-                + 0.046 * SinDeg(2.0 * Mp - M)
-                + 0.041 * SinDeg(M - D);
+                + 0.059 * SinDeg(2.0 * D - 2.0 * Mp)
+                + 0.057 * SinDeg(2.0 * D - M - Mp)
+                + 0.053 * SinDeg(2.0 * D + Mp)
+                + 0.046 * SinDeg(2.0 * D - M)
+                + 0.041 * SinDeg(M - Mp);
             double beta = 5.128 * SinDeg(F)
-                + 0.280 * SinDeg(D + F)
-                + 0.277 * SinDeg(D - F)
-                + 0.173 * SinDeg(2.0 * Mp - F)
-                + 0.055 * SinDeg(2.0 * Mp + F - D)
-                + 0.046 * SinDeg(2.0 * Mp - F - D)
-                + 0.033 * SinDeg(2.0 * Mp + F)
-                + 0.017 * SinDeg(2.0 * D + F);
+                + 0.280 * SinDeg(Mp + F)
+                + 0.277 * SinDeg(Mp - F)
+                + 0.173 * SinDeg(2.0 * D - F)
+                + 0.055 * SinDeg(2.0 * D + F - Mp)
+                + 0.046 * SinDeg(2.0 * D - F - Mp)
+                + 0.033 * SinDeg(2.0 * D + F)
+                + 0.017 * SinDeg(2.0 * Mp + F);
             lambda = NormalizeDeg(lambda);
             double eps = 23.4393 - 0.0000004 * n;
             double x = CosDeg(lambda) * CosDeg(beta);
