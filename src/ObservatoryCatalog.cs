@@ -346,9 +346,9 @@ namespace MpcObsFilmStudio {
         }
 
         public static HorizontalPosition EquatorialToHorizontal(DateTime utc, double latitudeDeg, double longitudeEastDeg, double raDeg, double decDeg) {
-            double gmst = LocalSiderealTimeDeg(utc, longitudeEastDeg);
+            double lst = LocalSiderealTimeDeg(utc, longitudeEastDeg);
             // Hour angle in the range -180 to 180.
-            double ha = NormalizeSignedDeg(gmst - raDeg);
+            double ha = NormalizeSignedDeg(lst - raDeg);
             double alt = AsinDeg(SinDeg(decDeg) * SinDeg(latitudeDeg) + CosDeg(decDeg) * CosDeg(latitudeDeg) * CosDeg(ha));
             // Azimuth is measured from north through east. This is why the sine term is negated.
             double az = Atan2Deg(-SinDeg(ha), TanDeg(decDeg) * CosDeg(latitudeDeg) - SinDeg(latitudeDeg) * CosDeg(ha));
