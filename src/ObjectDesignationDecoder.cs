@@ -158,10 +158,10 @@ namespace MpcObsFilmStudio
             string digits = match.Groups[4].Value;
             int second = 0;
             if (digits.Length > 0 && !int.TryParse(digits, NumberStyles.Integer, CultureInfo.InvariantCulture, out second)) return false;
-            string value2;
-            if (!TryPackTwoDigitBase62Cycle(second, out value2)) return false;
+            string packedOrder;
+            if (!TryPackTwoDigitBase62Cycle(second, out packedOrder)) return false;
             // Example: "2007 TA123" -> "K07T" + "C3" + "A" = "K07TC3A".
-            packed = yearCode + (year % 100).ToString("00", CultureInfo.InvariantCulture) + halfMonth + value2 + secondLetter;
+            packed = yearCode + (year % 100).ToString("00", CultureInfo.InvariantCulture) + halfMonth + packedOrder + secondLetter;
             return true;
         }
 
@@ -204,12 +204,12 @@ namespace MpcObsFilmStudio
             if (yearCode == 0) return false;
             int order;
             if (!int.TryParse(orderText, NumberStyles.Integer, CultureInfo.InvariantCulture, out order) || order <= 0) return false;
-            string value;
-            if (!TryPackTwoDigitBase62Cycle(order, out value)) return false;
+            string packedOrder;
+            if (!TryPackTwoDigitBase62Cycle(order, out packedOrder)) return false;
             char fragment = '0';
             // Fragment letters are stored lowercase; "0" means no fragment.
             if (!string.IsNullOrWhiteSpace(fragmentText)) fragment = char.ToLowerInvariant(fragmentText.Trim()[0]);
-            string body = yearCode + (year % 100).ToString("00", CultureInfo.InvariantCulture) + char.ToUpperInvariant(halfMonth) + value + fragment;
+            string body = yearCode + (year % 100).ToString("00", CultureInfo.InvariantCulture) + char.ToUpperInvariant(halfMonth) + packedOrder + fragment;
             packed = type == '\0' ? body : char.ToUpperInvariant(type) + body;
             return true;
         }
