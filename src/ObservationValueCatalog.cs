@@ -110,7 +110,7 @@ namespace MpcObsFilmStudio
             // Opposition point is the Sun's RA plus 180°, wrapped into [0, 360); the difference is
             // then folded into [-180, 180). Example: RA 10°, Sun RA 200° gives opposition 20° and
             // delta -10°, not 350°.
-            return SignedAngleDeg(rec.RaDeg.Value - NormalizeDegLocal(rec.SunRaDeg.Value + 180.0));
+            return SignedAngleDeg(rec.RaDeg.Value - NormalizeDeg(rec.SunRaDeg.Value + 180.0));
         }
 
         private static double? OppositionDeltaDec(ObservationRecord rec)
@@ -121,7 +121,7 @@ namespace MpcObsFilmStudio
             return rec.DecDeg.Value - (-rec.SunDecDeg.Value);
         }
 
-        private static double NormalizeDegLocal(double value)
+        private static double NormalizeDeg(double value)
         {
             // Same sign rule as in SignedAngleDeg: -30 % 360 is -30, corrected to 330.
             value %= 360.0;
