@@ -1,21 +1,8 @@
 using System;
-using System.Data;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq.Expressions;
-using System.Runtime.CompilerServices;
-using System.Xml.Linq;
-using System.Xml.XPath;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.ExceptionServices;
 namespace MpcObsFilmStudio {
     internal sealed class MovieChartSelection {
         public MovieChartKind Kind;
