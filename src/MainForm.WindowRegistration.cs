@@ -14,16 +14,16 @@ namespace MpcObsFilmStudio
         /// Returns the saved runtime window states, never null. A read failure is logged and yields
         /// an empty case-insensitive map, so startup proceeds as a first start.
         /// </summary>
-        private System.Collections.Generic.Dictionary<string, MpcObsFilmStudio.WindowConfigurationState> LoadStartupWindowStates()
+        private Dictionary<string, WindowConfigurationState> LoadStartupWindowStates()
         {
             try
             {
-                return MpcObsFilmStudio.WindowConfigurationStore.LoadRuntime() ?? new System.Collections.Generic.Dictionary<string, MpcObsFilmStudio.WindowConfigurationState>(System.StringComparer.OrdinalIgnoreCase);
+                return WindowConfigurationStore.LoadRuntime() ?? new Dictionary<string, WindowConfigurationState>(StringComparer.OrdinalIgnoreCase);
             }
             catch (Exception ex)
             {
                 RuntimeLog.Error("Laufzeit-Fensterzustand konnte beim Start nicht gelesen werden", ex);
-                return new System.Collections.Generic.Dictionary<string, MpcObsFilmStudio.WindowConfigurationState>(System.StringComparer.OrdinalIgnoreCase);
+                return new Dictionary<string, WindowConfigurationState>(StringComparer.OrdinalIgnoreCase);
             }
         }
 
@@ -48,7 +48,7 @@ namespace MpcObsFilmStudio
             if (!StartupShouldCreateWindow(key, defaultVisible)) return;
             Form win = EnsureMdiWindow(key);
             if (win == null || win.IsDisposed) return;
-            MpcObsFilmStudio.WindowConfigurationState state;
+            WindowConfigurationState state;
             if (startupWindowStates != null && startupWindowStates.TryGetValue(key, out state))
                 ApplyWindowStateToForm(key, win, state);
             else
@@ -66,7 +66,7 @@ namespace MpcObsFilmStudio
             if (!CanAutoRestoreWindow(key)) return false;
             if (startupWindowStates != null && startupWindowStates.Count > 0)
             {
-                MpcObsFilmStudio.WindowConfigurationState state;
+                WindowConfigurationState state;
                 return startupWindowStates.TryGetValue(key, out state) && state.Visible && !state.Minimized;
             }
             return false;
@@ -105,7 +105,7 @@ namespace MpcObsFilmStudio
             return win;
         }
 
-        private void ApplyWindowStateToForm(string key, Form form, MpcObsFilmStudio.WindowConfigurationState state)
+        private void ApplyWindowStateToForm(string key, Form form, WindowConfigurationState state)
         {
             if (form == null || form.IsDisposed || state == null) return;
             if (!state.Visible || state.Minimized)
@@ -135,18 +135,18 @@ namespace MpcObsFilmStudio
         private void EnsureStandardWindowConfiguration()
         {
             if (defaultWindowBounds == null || defaultWindowBounds.Count == 0) return;
-            MpcObsFilmStudio.WindowConfigurationStore.EnsureStandard(
-                MpcObsFilmStudio.WindowConfigurationStore.StandardPath(),
+            WindowConfigurationStore.EnsureStandard(
+                WindowConfigurationStore.StandardPath(),
                 RegisteredDefaultWindowStates());
         }
 
-        private Dictionary<string, MpcObsFilmStudio.WindowConfigurationState> RegisteredDefaultWindowStates()
+        private Dictionary<string, WindowConfigurationState> RegisteredDefaultWindowStates()
         {
-            var result = new Dictionary<string, MpcObsFilmStudio.WindowConfigurationState>(StringComparer.OrdinalIgnoreCase);
+            var result = new Dictionary<string, WindowConfigurationState>(StringComparer.OrdinalIgnoreCase);
             foreach (var kv in defaultWindowBounds)
             {
                 bool visible = IsStandardStartupWindowKey(kv.Key);
-                result[kv.Key] = new MpcObsFilmStudio.WindowConfigurationState
+                result[kv.Key] = new WindowConfigurationState
                 {
                     Bounds = kv.Value,
                     Visible = visible,
