@@ -47,7 +47,6 @@ namespace MpcObsFilmStudio {
             // for the tooltip and label text, with true meaning the X axis.
             xRangeSlider.ValueToolTipFormatter = value => chart.FormatRangeSliderValue(true, value);
             xRangeSlider.ValueLabelFormatter = value => chart.FormatRangeSliderLabel(true, value);
-            toolTip.SetToolTip(xRangeSlider, "X-Wertebereich der Grafik eingrenzen.");
             Panel tools = new Panel { Dock = DockStyle.Fill, Padding = new Padding(2, 2, 2, 2), Font = new System.Drawing.Font(Font.FontFamily, 8f) };
             Button resetView = new Button { Text = "Reset", Dock = DockStyle.Top, Height = 24, FlatStyle = FlatStyle.System };
             toolTip.SetToolTip(resetView, "Skalen und Punktgröße dieser Grafik zurücksetzen.");
@@ -109,7 +108,6 @@ namespace MpcObsFilmStudio {
             toolTip.SetToolTip(yRangeSlider, "Y-Wertebereich der Grafik eingrenzen.");
             yRangeSlider.ValueToolTipFormatter = value => chart.FormatRangeSliderValue(false, value);
             yRangeSlider.ValueLabelFormatter = value => chart.FormatRangeSliderLabel(false, value);
-            toolTip.SetToolTip(yRangeSlider, "Y-Wertebereich der Grafik eingrenzen.");
             // This guard stops a feedback loop. When the chart changes its own trim, for example
             // by zooming, the sliders are updated from the chart, and their ValueChanged events
             // must not push those values back and save state again.
