@@ -336,7 +336,7 @@ namespace MpcObsFilmStudio
             if (char.IsDigit(h[0]))
                 return int.TryParse(h, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) && number > 0;
             // Letters give 10-61, so "A0001" -> 100001; a leading digit has already been handled.
-            int leading = PackedNumberCode(h[0]);
+            int leading = PackedBase62Code(h[0]);
             if (leading < 10) return false;
             int rest;
             if (!int.TryParse(h.Substring(1), NumberStyles.Integer, CultureInfo.InvariantCulture, out rest)) return false;
@@ -349,14 +349,6 @@ namespace MpcObsFilmStudio
             if (c >= '0' && c <= '9') return c - '0';
             if (c >= 'A' && c <= 'Z') return c - 'A' + 10;
             if (c >= 'a' && c <= 'z') return c - 'a' + 36;
-            return -1;
-        }
-
-        private static int PackedNumberCode(char c)
-        {
-            if (c >= 'A' && c <= 'Z') return c - 'A' + 10;
-            if (c >= 'a' && c <= 'z') return c - 'a' + 36;
-            if (c >= '0' && c <= '9') return c - '0';
             return -1;
         }
 
@@ -409,10 +401,10 @@ namespace MpcObsFilmStudio
 
         private static int PackedCometOrder(char high, char low)
         {
-            int highValue = PackedNumberCode(high);
+            int highValue = PackedBase62Code(high);
             if (highValue < 0) return 0;
             // A digit low character gives 0-9 directly; otherwise base-62 decoding is used.
-            int lowValue = char.IsDigit(low) ? low - '0' : PackedNumberCode(low);
+            int lowValue = char.IsDigit(low) ? low - '0' : PackedBase62Code(low);
             if (lowValue < 0) return 0;
             return highValue * 10 + lowValue;
         }
@@ -457,7 +449,7 @@ namespace MpcObsFilmStudio
             string halfMonth = body[3].ToString();
             char suffix = body[6];
             // The cycle count's first character is a base-62 tens digit, so "C3" is 123.
-            int tens = PackedNumberCode(body[4]);
+            int tens = PackedBase62Code(body[4]);
             if (char.IsLetter(suffix) && tens >= 0 && char.IsDigit(body[5]))
             {
                 int secondNumber = tens * 10 + (body[5] - '0');
