@@ -19,7 +19,6 @@ namespace MpcObsFilmStudio {
         private readonly PlotControl plot;
         private readonly Timer animationTimer;
         private bool loading;
-        private bool lastLoaded;
         private double yaw = 0, pitch = 0, zoom = 1;
         private bool dragging;
         private bool syncingUPhaseSlider;
@@ -184,9 +183,6 @@ namespace MpcObsFilmStudio {
             SyncUPhaseSlider(pausedPhase);
             fontSlider.Value = Math.Max(fontSlider.Minimum, Math.Min(fontSlider.Maximum, FontPermille));
             loading = was;
-            if (!lastLoaded) {
-                lastLoaded = true;
-            }
         }
 
         public override GenericChartPreset CurrentPreset() {

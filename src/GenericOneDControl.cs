@@ -10,7 +10,7 @@ namespace MpcObsFilmStudio
 {
     internal sealed class GenericOneDControl : GenericChartControlBase {
         private readonly ComboBox valueBox; private readonly NumericUpDown binBox; private readonly TrackBar binSlider; private readonly Label binLabel; private readonly CheckBox pieButton, logButton, monoButton;
-        private readonly TrackBar fontSlider; private readonly Button resetButton, refreshButton, rememberButton, saveButton; private readonly PlotControl plot; private bool loading; private bool lastLoaded;
+        private readonly TrackBar fontSlider; private readonly Button resetButton, refreshButton, rememberButton, saveButton; private readonly PlotControl plot; private bool loading;
         /// <summary>
         /// binBox and binSlider mirror each other. The loading flag stops each from firing the
         /// other's handler again, so Changed runs once per user edit.
@@ -21,7 +21,7 @@ namespace MpcObsFilmStudio
         /// redraw while settings are applied. The bin limit from settings is clamped to 1..30, and
         /// 30 is used when settings is null.
         /// </summary>
-        public override void ApplySettings(AnalysisSettings settings) { base.ApplySettings(settings); if(fontSlider != null) { loading=true; fontSlider.Value=Math.Max(fontSlider.Minimum,Math.Min(fontSlider.Maximum,FontPermille)); loading=false; } int max=Math.Max(1,Math.Min(30,settings==null?30:settings.Generic1DMaxBins)); binBox.Maximum=max; binSlider.Maximum=max; if(binSlider.Value>max) binSlider.Value=max; if(!lastLoaded){ lastLoaded=true; } }
+        public override void ApplySettings(AnalysisSettings settings) { base.ApplySettings(settings); if(fontSlider != null) { loading=true; fontSlider.Value=Math.Max(fontSlider.Minimum,Math.Min(fontSlider.Maximum,FontPermille)); loading=false; } int max=Math.Max(1,Math.Min(30,settings==null?30:settings.Generic1DMaxBins)); binBox.Maximum=max; binSlider.Maximum=max; if(binSlider.Value>max) binSlider.Value=max; }
         public override GenericChartPreset CurrentPreset() { ObservationValueDefinition d=valueBox.SelectedItem as ObservationValueDefinition; return new GenericChartPreset { Name="1D "+(d==null?"Auswahl":d.Label), Kind="1D", ValueId=d==null?"band":d.Id, Bins=(int)binBox.Value, PieMode=pieButton.Checked, LogValue=logButton.Checked, Mono=monoButton.Checked, ClassMask=GenericClassMask, FontPermille=FontPermille }; }
         /// <summary>
         /// Every control is set under the loading flag, so the chain of change events does not call

@@ -32,7 +32,6 @@ namespace MpcObsFilmStudio
         /// so the cache is not cleared and the setting is not saved once per control.
         /// </summary>
         private bool loading;
-        private bool lastLoaded;
         private double yaw;
         private double pitch;
         private double zoom = 1;
@@ -143,10 +142,6 @@ namespace MpcObsFilmStudio
                 // outside that range.
                 fontSlider.Value = Math.Max(fontSlider.Minimum, Math.Min(fontSlider.Maximum, FontPermille));
                 loading = false;
-            }
-            if (!lastLoaded)
-            {
-                lastLoaded = true;
             }
         }
 

@@ -26,7 +26,6 @@ namespace MpcObsFilmStudio
         private readonly Button saveButton;
         private readonly PlotControl plot;
         private bool loading;
-        private bool lastLoaded;
         private string cachedPointKey = "";
         private List<GenericPoint2D> cachedPoints;
 
@@ -113,10 +112,6 @@ namespace MpcObsFilmStudio
                 loading = false;
             }
 
-            if (!lastLoaded)
-            {
-                lastLoaded = true;
-            }
         }
 
         public override GenericChartPreset CurrentPreset()
