@@ -51,13 +51,6 @@ namespace MpcObsFilmStudio {
             }
             return missing;
         }
-        public static List<WamoDeltaRecord> Resolve(IEnumerable<string> lines, Dictionary<string, WamoDeltaRecord> cache) {
-            var resolved = new List<WamoDeltaRecord>();
-            foreach (var raw in lines ?? new List<string>()) {
-            }
-            return resolved;
-        }
-
         /// <summary>
         /// A record counts only when both timestamps are set and the delay is zero or more.
         /// </summary>
